@@ -1,0 +1,9 @@
+using OtpNet;
+
+namespace Otp
+{
+    public interface IOtpSecret
+    {
+        internal IKeyProvider ProtectedKey(string pin);
+    }
+}
