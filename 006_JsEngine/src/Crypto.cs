@@ -145,7 +145,7 @@ namespace JsEngine
         public static Jint.Native.JsValue CreateRSAPrivateBlob(int keySize)
         {
             byte[] rv = Crypto.CreateRSAPrivateBlob(keySize);
-            return JsEngine.ExtraJsFunctions.ToUint8Array(rv);
+            return ExtraJsFunctions.ToUint8Array(rv);
         }
 
 

@@ -49,21 +49,29 @@ namespace JsEngine
         {
             return engine.SetValue(func.Method.Name, func);
         }
+        /// <summary>
+        /// The bytes as a Uint8Array of the engine whose script is running.
+        /// </summary>
+        public static Jint.Native.JsValue ToUint8Array(this byte[] bytes)
+        {
+            return ExtraJsFunctions.ToUint8Array(bytes);
+        }
         public static Jint.Engine SetEnum(this Jint.Engine engine, Type e)
         {
             return engine.SetValue(e.Name, e);
         }
 
         /// <summary>
-        /// Each enum member becomes a global holding its value as uint; a value that does not fit
-        /// in uint throws on the cast.
+        /// Each enum member becomes a global holding its value as uint, under every name it has
+        /// (CKM_EC_KEY_PAIR_GEN as well as CKM_ECDSA_KEY_PAIR_GEN); a value that does not fit in
+        /// uint throws on the cast.
         /// </summary>
         public static Jint.Engine SetEnumAsFields(this Jint.Engine engine, Type e)
         {
-            foreach (var c in Enum.GetValues(e))
+            foreach (var name in Enum.GetNames(e))
             {
                 // Members of different enums that share a name overwrite each other's global.
-                engine.SetValue(c.ToString(), (uint)c);
+                engine.SetValue(name, (uint)Enum.Parse(e, name));
             }
 
             return engine;

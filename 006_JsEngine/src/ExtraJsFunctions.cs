@@ -1,7 +1,8 @@
-using JsEngine.Helpers;
+using Helpers;
 using Jint;
 using Jint.Native;
 using Jint.Native.TypedArray;
+using Jint.Runtime.Interop;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -78,9 +79,18 @@ namespace JsEngine
             return ToUint8Array(ByteConverters.CastToBytes(data));
         }
 
-        private static object CastToStruct(JsValue data, Type type)
+        /// <summary>
+        /// Scripts pass the struct types that SetValue exposed (CONTAINER_MAP_RECORD, ...), which
+        /// reach C# as Jint TypeReferences.
+        /// </summary>
+        private static object CastToStruct(JsValue data, TypeReference type)
         {
-            return ByteConverters.CastToStruct(data.AsUint8Array(), type);
+            return ByteConverters.CastToStruct(data.AsUint8Array(), type.ReferenceType);
+        }
+
+        private static int StructByteLength(TypeReference type)
+        {
+            return ByteConverters.StructByteLength(type.ReferenceType);
         }
 
         private static JsValue CastStructArrayToBytes(object[] data)
@@ -88,8 +98,9 @@ namespace JsEngine
             return ToUint8Array(ByteConverters.Combine(data.Select(ByteConverters.CastToBytes).ToArray()));
         }
 
-        private static object[] CastBytesToStructArray(JsValue data, Type type)
+        private static object[] CastBytesToStructArray(JsValue data, TypeReference typeReference)
         {
+            var type = typeReference.ReferenceType;
             var bytes = data.AsUint8Array();
 
             int len = ByteConverters.StructByteLength(type);
@@ -104,14 +115,18 @@ namespace JsEngine
         }
 
         /// <summary>
-        /// Uses a fresh Jint engine just to build the Uint8Array, so the result is not tied to the
-        /// engine the script runs in.
+        /// The engine whose script runs on this thread; JsEngine.RunScript sets it.
+        /// </summary>
+        [ThreadStatic]
+        internal static Engine Current;
+
+        /// <summary>
+        /// Builds the Uint8Array in the engine the script runs in, so it is one of that script's
+        /// Uint8Arrays.
         /// </summary>
         public static JsValue ToUint8Array(byte[] bytes)
         {
-            Jint.Engine engine = new Jint.Engine();
-            Jint.Native.JsValue jsbytes = JsValue.FromObject(engine, bytes);
-            return engine.Construct("Uint8Array", jsbytes);
+            return Current.Intrinsics.Uint8Array.Construct(bytes);
         }
 
         /// <summary>
@@ -291,9 +306,9 @@ namespace JsEngine
                 .SetMethod(new Func<JsValue, string>(BytesToUTF8))
                 .SetMethod(new Func<string, JsValue>(UTF8ToBytes))
                 .SetMethod(new Func<object, JsValue>(CastToBytes))
-                .SetMethod(new Func<JsValue, Type, object>(CastToStruct))
-                .SetMethod(new Func<Type, int>(ByteConverters.StructByteLength))
-                .SetMethod(new Func<JsValue, Type, object[]>(CastBytesToStructArray))
+                .SetMethod(new Func<JsValue, TypeReference, object>(CastToStruct))
+                .SetMethod(new Func<TypeReference, int>(StructByteLength))
+                .SetMethod(new Func<JsValue, TypeReference, object[]>(CastBytesToStructArray))
                 .SetMethod(new Func<object[], JsValue>(CastStructArrayToBytes))
                 .SetMethod(new Func<string, string>(B64encode))
                 .SetMethod(new Func<string, int>(DetectBinaryPlatform))

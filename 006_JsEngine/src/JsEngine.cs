@@ -91,6 +91,7 @@ namespace JsEngine
         {
             try
             {
+                ExtraJsFunctions.Current = engine;
                 return engine.Evaluate(script);
             }
             catch (JavaScriptException e)

@@ -244,7 +244,7 @@ namespace JsEngine
         List<CKA> CKA_attributes = new List<CKA>();
 
         // Each element arrives as a double; the cast to the enum drops any fraction.
-        foreach (dynamic d in template.ToObject()) { CKA_attributes.Add((CKA)d); }
+        foreach (dynamic d in (object[])template.ToObject()) { CKA_attributes.Add((CKA)d); }
 
         return ExtraJsFunctions.LogExit(
           new AttributeValueResult
