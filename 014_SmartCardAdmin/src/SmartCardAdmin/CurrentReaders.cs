@@ -1,9 +1,10 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
-using System.Runtime.CompilerServices;
-using System.Runtime.ExceptionServices;
+using System.Linq;
 using System.Runtime.InteropServices;
+using System.Threading;
+using static SmartCardAdmin.CSC_NativeMethods;
 
 namespace SmartCardAdmin
 {
@@ -44,49 +45,120 @@ namespace SmartCardAdmin
         void Cancel();
     }
 
+    /// <summary>
+    /// The readers and their cards as PC/SC reports them when the set is made; the set gets old
+    /// when a reader or card changes, or a reader arrives (the PnP notification pseudo-reader).
+    /// </summary>
     public sealed partial class CurrentReaders : ICurrentSmartCardSet
     {
         /// <summary>
-        /// Owned native state; null once disposed.
+        /// The longest a single wait blocks before it checks for a Cancel that came too early to
+        /// be woken by SCardCancel.
         /// </summary>
-        private unsafe CurrentReadersImpl* m_impl;
+        private const int PollMilliseconds = 1000;
 
-        private void __dtor()
-        {
-            __dtorDtr();
-        }
+        /// <summary>
+        /// Owned PC/SC context; zero once disposed, or when the smart-card service is not running
+        /// (Windows stops it while no reader is attached).
+        /// </summary>
+        private IntPtr m_impl;
+        private readonly ReaderState[] m_states = Array.Empty<ReaderState>();
+        private readonly ManualResetEventSlim m_canceled = new();
 
-        private unsafe void __dtorDtr()
+        public CurrentReaders()
         {
-            // The null check plus the reset to null make a second dispose a no-op.
-            if (m_impl != null)
+            if (SCardEstablishContext(SCARD_SCOPE_USER, IntPtr.Zero, IntPtr.Zero, out m_impl) != 0)
             {
-                // The native state is torn down before its 8-byte block is freed, never after.
-                Module1.DestroyCurrentReadersImpl(m_impl);
-                Module1.delete(m_impl, 8ul);
+                m_impl = IntPtr.Zero;
+                return;
             }
-            m_impl = null;
-        }
-
-        [HandleProcessCorruptedStateExceptions]
-        protected unsafe void Dispose([MarshalAs(UnmanagedType.U1)]bool disposing)
-        {
-            // Both branches free the same native memory, so the work is identical whether or not
-            // dispose is explicit.
-            if (disposing)
+            try
+            {
+                var context = m_impl;
+                var names = GetStrings((char[]? b, ref int n) =>
+                {
+                    var rc = SCardListReadersW(context, null, b, ref n);
+                    return rc == SCARD_E_NO_READERS_AVAILABLE ? 0 : rc;
+                }, "SCardListReaders");
+                m_states = names.Append(PnPNotification)
+                    .Select(name => new ReaderState { szReader = name, rgbAtr = new byte[36] }).ToArray();
+                if (names.Length > 0)
+                {
+                    Check(SCardGetStatusChangeW(m_impl, 0, m_states, names.Length), "SCardGetStatusChange");
+                }
+            }
+            catch
             {
                 __dtorDtr();
+                throw;
             }
-            else
+        }
+
+        public IEnumerable<ReaderWithCard> AllWithCard() => m_states
+            .Where(s => s.szReader != PnPNotification && (s.dwEventState & SCARD_STATE_PRESENT) != 0)
+            .Select(s => new ReaderWithCard(s.szReader, s.rgbAtr[..(int)s.cbAtr], (s.dwEventState & SCARD_STATE_EXCLUSIVE) != 0))
+            .ToList();
+
+        /// <summary>
+        /// True once the set is old, false when canceled.
+        /// </summary>
+        [return: MarshalAs(UnmanagedType.U1)]
+        public bool WaitUntilOldOrCanceled()
+        {
+            if (m_impl == IntPtr.Zero)
             {
-                __dtorDtr();
+                // Without the service a reader's arrival cannot be awaited, so the set counts as
+                // old after a poll interval.
+                return !m_canceled.Wait(PollMilliseconds);
             }
+            // Each reader waits for a change from what the set saw; the PnP entry counts readers
+            // in its high word.
+            for (var i = 0; i < m_states.Length - 1; i++)
+            {
+                m_states[i].dwCurrentState = m_states[i].dwEventState & ~SCARD_STATE_CHANGED;
+            }
+            m_states[^1].dwCurrentState = (uint)(m_states.Length - 1) << 16;
+            while (!m_canceled.IsSet)
+            {
+                switch (SCardGetStatusChangeW(m_impl, PollMilliseconds, m_states, m_states.Length))
+                {
+                    case SCARD_E_TIMEOUT:
+                        continue;
+                    case SCARD_E_CANCELLED:
+                        return false;
+                    case 0:
+                    case SCARD_E_SERVICE_STOPPED:
+                        return true;
+                    case var rc:
+                        Check(rc, "SCardGetStatusChange");
+                        break;
+                }
+            }
+            return false;
+        }
+
+        public void Cancel()
+        {
+            m_canceled.Set();
+            if (m_impl != IntPtr.Zero)
+            {
+                SCardCancel(m_impl);
+            }
+        }
+
+        private void __dtorDtr()
+        {
+            // The reset to zero makes a second dispose a no-op.
+            if (m_impl != IntPtr.Zero)
+            {
+                SCardReleaseContext(m_impl);
+            }
+            m_impl = IntPtr.Zero;
         }
 
         public void Dispose()
         {
-            Dispose(true);
-            GC.SuppressFinalize(this);
+            __dtorDtr();
             GC.KeepAlive(this);
         }
     }
@@ -96,18 +168,5 @@ namespace SmartCardAdmin
         public Reader()
         {
         }
-    }
-}
-
-[NativeCppClass]
-[StructLayout(LayoutKind.Sequential, Size = 8)]
-internal unsafe struct CurrentReadersImpl
-{
-    [NativeCppClass]
-    [UnsafeValueType]
-    [StructLayout(LayoutKind.Sequential, Size = 64)]
-    [CLSCompliant(false)]
-    public unsafe struct ReaderWithCard
-    {
     }
 }

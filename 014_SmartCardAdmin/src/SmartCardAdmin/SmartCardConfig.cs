@@ -1,13 +1,3 @@
-using System.Runtime.CompilerServices;
-using System.Runtime.InteropServices;
-
-[NativeCppClass]
-[UnsafeValueType]
-[StructLayout(LayoutKind.Sequential, Size = 96)]
-internal unsafe struct SmartCardConfigImpl
-{
-}
-
 namespace SmartCardAdmin
 {
     /// <summary>

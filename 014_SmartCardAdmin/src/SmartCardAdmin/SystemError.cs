@@ -8,5 +8,11 @@ namespace SmartCardAdmin
     public sealed class SystemError : Exception
     {
         public readonly int Code;
+
+        public SystemError(int code, string message) : base(message)
+        {
+            Code = code;
+            HResult = code;
+        }
     }
 }

@@ -1,97 +1,135 @@
 using System;
-using System.Runtime.CompilerServices;
-using System.Runtime.ExceptionServices;
 using System.Runtime.InteropServices;
-
-namespace std
-{
-    [NativeCppClass]
-    [UnsafeValueType]
-    [StructLayout(LayoutKind.Sequential, Size = 32)]
-    internal unsafe struct NativeRecord32A
-    {
-        /// <summary>
-        /// A null target skips the copy; the source is passed on unchecked.
-        /// </summary>
-        public static unsafe void Assign(NativeRecord32A* target, NativeRecord32A* source)
-        {
-            if (target != null)
-            {
-                Module1.AssignNativeRecord32A(target, source);
-            }
-        }
-    }
-}
-
-[NativeCppClass]
-[StructLayout(LayoutKind.Sequential, Size = 24)]
-internal unsafe struct NativeRecord24A
-{
-}
-
-[NativeCppClass]
-[StructLayout(LayoutKind.Sequential, Size = 24)]
-internal unsafe struct NativeRecord24B
-{
-    public static unsafe void Destroy(NativeRecord24B* record)
-    {
-        Module1.DestroyNativeRecord24B(record);
-    }
-}
-
-[NativeCppClass]
-[StructLayout(LayoutKind.Sequential, Size = 32)]
-internal unsafe struct SecurePinImpl
-{
-}
+using System.Security;
+using System.Security.Cryptography;
+using static SmartCardAdmin.CSC_NativeMethods;
 
 namespace SmartCardAdmin
 {
     /// <summary>
-    /// Owns a 32-byte native PIN record that must be released through Dispose.
+    /// A PIN held as one byte per character in a buffer the garbage collector never moves; it is
+    /// wiped on Dispose. The With* members build a new PIN and leave this one as it is.
     /// </summary>
     public sealed class SecurePin : IDisposable
     {
-        private unsafe SecurePinImpl* m_impl;
+        private byte[] m_impl;
 
-        private void __dtor()
+        public SecurePin() : this(0)
         {
-            __dtorDtr();
         }
 
-        private unsafe void __dtorDtr()
+        private SecurePin(int length)
         {
-            if (m_impl != null)
+            m_impl = GC.AllocateArray<byte>(length, pinned: true);
+        }
+
+        ~SecurePin()
+        {
+            Dispose(false);
+        }
+
+        public int Length => m_impl.Length;
+
+        public SecurePin WithCharAppended(byte c)
+        {
+            var pin = new SecurePin(Length + 1);
+            m_impl.CopyTo(pin.m_impl, 0);
+            pin.m_impl[Length] = c;
+            return pin;
+        }
+
+        /// <summary>
+        /// An empty PIN stays empty.
+        /// </summary>
+        public SecurePin WithLastRemoved()
+        {
+            var pin = new SecurePin(Math.Max(Length - 1, 0));
+            m_impl.AsSpan(0, pin.Length).CopyTo(pin.m_impl);
+            return pin;
+        }
+
+        public static bool IsNullOrEmpty(SecurePin? pin) => pin == null || pin.Length == 0;
+
+        /// <summary>
+        /// Two nulls are equal, a null and a PIN are not; contents compare in constant time.
+        /// </summary>
+        public static bool AreEqualPins(SecurePin? a, SecurePin? b) =>
+            a == null || b == null ? a == b : CryptographicOperations.FixedTimeEquals(a.m_impl, b.m_impl);
+
+        /// <summary>
+        /// Each byte becomes the character of the same code (0-255).
+        /// </summary>
+        public SecureString ToSecureString()
+        {
+            var s = new SecureString();
+            foreach (var b in m_impl)
             {
-                // The record is torn down through its 24-byte view before its 32-byte block is
-                // freed.
-                NativeRecord24B.Destroy((NativeRecord24B*)m_impl);
-                Module1.delete(m_impl, 32ul);
+                s.AppendChar((char)b);
             }
-            // Resetting to null makes repeated Dispose calls harmless.
-            m_impl = null;
+            s.MakeReadOnly();
+            return s;
         }
 
         /// <summary>
         /// The returned pointer is only valid until this object is disposed; callers must not keep
         /// it.
         /// </summary>
-        internal unsafe SecurePinImpl* GetImpl()
+        internal byte[] GetImpl()
         {
             return m_impl;
         }
 
-        [HandleProcessCorruptedStateExceptions]
-        protected unsafe void Dispose([MarshalAs(UnmanagedType.U1)]bool disposing)
+        /// <summary>
+        /// The PIN as characters in a pinned array, optionally NUL-terminated; the caller clears it.
+        /// </summary>
+        internal char[] ToPinnedChars(bool terminated)
         {
-            if (disposing)
+            var chars = GC.AllocateArray<char>(Length + (terminated ? 1 : 0), pinned: true);
+            for (var i = 0; i < Length; i++)
             {
-                __dtorDtr();
+                chars[i] = (char)m_impl[i];
             }
-            else
+            return chars;
+        }
+
+        /// <summary>
+        /// Hands the PIN to the smart-card key storage provider for this key handle, so the next
+        /// key operation runs without a PIN prompt.
+        /// </summary>
+        public static unsafe void UnlockCngKey(SafeHandle key, SecurePin pin)
+        {
+            var chars = pin.ToPinnedChars(terminated: true);
+            try
             {
-                __dtorDtr();
+                fixed (char* p = chars)
+                {
+                    Check(NCryptSetProperty(key, "SmartCardPin", p, chars.Length * sizeof(char), 0), "NCryptSetProperty(SmartCardPin)");
+                }
             }
+            finally
+            {
+                Array.Clear(chars);
+            }
+        }
+
+        /// <summary>
+        /// Clears the PIN that UnlockCngKey set on this key handle.
+        /// </summary>
+        public static unsafe void LockCngKey(SafeHandle key)
+        {
+            Check(NCryptSetProperty(key, "SmartCardPin", null, 0, 0), "NCryptSetProperty(SmartCardPin)");
+        }
+
+        private void __dtorDtr()
+        {
+            CryptographicOperations.ZeroMemory(m_impl);
+            // An empty buffer makes repeated Dispose calls harmless.
+            m_impl = Array.Empty<byte>();
+        }
+
+        private void Dispose([MarshalAs(UnmanagedType.U1)]bool disposing)
+        {
+            __dtorDtr();
         }
 
         public void Dispose()

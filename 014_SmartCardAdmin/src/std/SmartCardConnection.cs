@@ -1,231 +1,7 @@
 using msclr.interop;
 using System;
-using System.Runtime.CompilerServices;
-using System.Runtime.ExceptionServices;
 using System.Runtime.InteropServices;
-
-namespace std
-{
-    [NativeCppClass]
-    [UnsafeValueType]
-    [StructLayout(LayoutKind.Sequential, Size = 32)]
-    internal unsafe struct NativeRecord32B
-    {
-    }
-}
-
-namespace msclr.interop.details
-{
-    [NativeCppClass]
-    [StructLayout(LayoutKind.Sequential, Size = 8)]
-    internal unsafe struct NativeRecord8
-    {
-    }
-}
-
-namespace b
-{
-    [NativeCppClass]
-    [StructLayout(LayoutKind.Sequential, Size = 8)]
-    internal unsafe struct LanguageSupport
-    {
-    }
-}
-
-[NativeCppClass]
-[StructLayout(LayoutKind.Sequential, Size = 8)]
-internal unsafe struct CardSharedConnection
-{
-}
-
-[NativeCppClass]
-[StructLayout(LayoutKind.Sequential, Size = 8)]
-internal unsafe struct CardUserContext
-{
-}
-
-[NativeCppClass]
-[StructLayout(LayoutKind.Sequential, Size = 8)]
-internal unsafe struct NativeRecord8
-{
-}
-
-[NativeCppClass]
-[StructLayout(LayoutKind.Sequential, Size = 12)]
-internal unsafe struct NativeRecord12
-{
-}
-
-[NativeCppClass]
-[StructLayout(LayoutKind.Sequential, Size = 20)]
-internal unsafe struct NativeRecord20A
-{
-}
-
-[NativeCppClass]
-[StructLayout(LayoutKind.Sequential, Size = 20)]
-internal unsafe struct NativeRecord20B
-{
-}
-
-[NativeCppClass]
-[StructLayout(LayoutKind.Sequential, Size = 28)]
-internal unsafe struct NativeRecord28A
-{
-}
-
-[NativeCppClass]
-[StructLayout(LayoutKind.Sequential, Size = 28)]
-internal unsafe struct NativeRecord28B
-{
-}
-
-[NativeCppClass]
-[UnsafeValueType]
-[StructLayout(LayoutKind.Sequential, Size = 128)]
-internal unsafe struct NativeRecord128
-{
-}
-
-[NativeCppClass]
-[UnsafeValueType]
-[StructLayout(LayoutKind.Sequential, Size = 35)]
-internal unsafe struct NativeRecord35
-{
-}
-
-[NativeCppClass]
-[StructLayout(LayoutKind.Sequential, Size = 36)]
-internal unsafe struct NativeRecord36C
-{
-}
-
-[NativeCppClass]
-[UnsafeValueType]
-[StructLayout(LayoutKind.Sequential, Size = 36)]
-internal unsafe struct NativeRecord36A
-{
-}
-
-[NativeCppClass]
-[StructLayout(LayoutKind.Sequential, Size = 36)]
-internal unsafe struct NativeRecord36B
-{
-}
-
-[NativeCppClass]
-[UnsafeValueType]
-[StructLayout(LayoutKind.Sequential, Size = 39)]
-internal unsafe struct NativeRecord39
-{
-}
-
-[NativeCppClass]
-[StructLayout(LayoutKind.Sequential, Size = 40)]
-[UnsafeValueType]
-internal unsafe struct NativeRecord40
-{
-}
-
-[NativeCppClass]
-[StructLayout(LayoutKind.Sequential, Size = 41)]
-[UnsafeValueType]
-internal unsafe struct NativeRecord41
-{
-}
-
-[NativeCppClass]
-[UnsafeValueType]
-[StructLayout(LayoutKind.Sequential, Size = 42)]
-internal unsafe struct NativeRecord42
-{
-}
-
-[NativeCppClass]
-[StructLayout(LayoutKind.Sequential, Size = 44)]
-internal unsafe struct NativeRecord44
-{
-}
-
-[NativeCppClass]
-[StructLayout(LayoutKind.Sequential, Size = 46)]
-[UnsafeValueType]
-internal unsafe struct NativeRecord46
-{
-}
-
-[NativeCppClass]
-[UnsafeValueType]
-[StructLayout(LayoutKind.Sequential, Size = 47)]
-internal unsafe struct NativeRecord47
-{
-}
-
-[NativeCppClass]
-[UnsafeValueType]
-[StructLayout(LayoutKind.Sequential, Size = 49)]
-internal unsafe struct NativeRecord49
-{
-}
-
-[NativeCppClass]
-[UnsafeValueType]
-[StructLayout(LayoutKind.Sequential, Size = 50)]
-internal unsafe struct NativeRecord50
-{
-}
-
-[NativeCppClass]
-[StructLayout(LayoutKind.Sequential, Size = 64)]
-[UnsafeValueType]
-internal unsafe struct NativeRecord64
-{
-}
-
-[NativeCppClass]
-[StructLayout(LayoutKind.Sequential, Size = 68)]
-[UnsafeValueType]
-internal unsafe struct NativeRecord68
-{
-}
-
-[NativeCppClass]
-[UnsafeValueType]
-[StructLayout(LayoutKind.Sequential, Size = 70)]
-internal unsafe struct NativeRecord70
-{
-}
-
-[NativeCppClass]
-[StructLayout(LayoutKind.Sequential, Size = 92)]
-[UnsafeValueType]
-internal unsafe struct NativeRecord92
-{
-}
-
-[NativeCppClass]
-[StructLayout(LayoutKind.Sequential, Size = 88)]
-[UnsafeValueType]
-internal unsafe struct NativeRecord88
-{
-}
-
-/// <summary>
-/// Public so tests can build a connection over a native record; the layout must stay 16 bytes.
-/// </summary>
-[StructLayout(LayoutKind.Sequential, Size = 16)]
-[NativeCppClass]
-[CLSCompliant(false)]
-public unsafe struct TestSupportConnection
-{
-}
-
-[NativeCppClass]
-[UnsafeValueType]
-[StructLayout(LayoutKind.Sequential, Size = 80)]
-internal unsafe struct SmartCardConnectionImpl
-{
-}
+using static SmartCardAdmin.CSC_NativeMethods;
 
 namespace msclr.interop
 {
@@ -271,54 +47,11 @@ namespace msclr.interop
             GC.KeepAlive(this);
         }
 
-        [HandleProcessCorruptedStateExceptions]
         protected virtual void Dispose([MarshalAs(UnmanagedType.U1)]bool disposing)
         {
             if (disposing)
             {
                 __dtorDtr();
-            }
-            else
-            {
-                __dtorDtr();
-            }
-        }
-
-        public void Dispose()
-        {
-            Dispose(true);
-            GC.SuppressFinalize(this);
-            GC.KeepAlive(this);
-        }
-    }
-
-    /// <summary>
-    /// Holds a native character array that is released with the array form of delete.
-    /// </summary>
-    internal class AnsiStringHolder : context_node_base, IDisposable
-    {
-        private unsafe sbyte* _ptr;
-        private unsafe void __dtor()
-        {
-            Module1.DeleteArray(_ptr);
-            GC.KeepAlive(this);
-        }
-
-        private unsafe void __dtorDtr()
-        {
-            Module1.DeleteArray(_ptr);
-            GC.KeepAlive(this);
-        }
-
-        [HandleProcessCorruptedStateExceptions]
-        protected virtual unsafe void Dispose([MarshalAs(UnmanagedType.U1)]bool disposing)
-        {
-            // The disposing branch repeats the cleanup step inline; both paths release the same
-            // array.
-            if (disposing)
-            {
-                Module1.DeleteArray(_ptr);
-                GC.KeepAlive(this);
             }
             else
             {
@@ -384,56 +117,83 @@ namespace msclr.interop
     }
 }
 
+
 namespace SmartCardAdmin
 {
+    /// <summary>
+    /// A shared PC/SC connection to the card in one reader.
+    /// </summary>
     public sealed partial class SmartCardConnection : IDisposable
     {
         /// <summary>
-        /// Native connection owned by this object; it is unusable after Dispose.
+        /// PC/SC context and card handle owned by this object; they are unusable after Dispose.
         /// </summary>
-        private unsafe std.NativeConnection* m_implPtr;
+        private IntPtr m_context;
+        private IntPtr m_card;
 
-        private void __dtor()
+        private SmartCardConnection(string reader)
         {
-            __dtorDtr();
+            Check(SCardEstablishContext(SCARD_SCOPE_USER, IntPtr.Zero, IntPtr.Zero, out m_context), "SCardEstablishContext");
+            try
+            {
+                Check(SCardConnectW(m_context, reader, SCARD_SHARE_SHARED, SCARD_PROTOCOL_T0_OR_T1, out m_card, out _), "SCardConnect");
+            }
+            catch
+            {
+                __dtorDtr();
+                throw;
+            }
+        }
+
+        public static SmartCardConnection Connect(string reader) => new(reader);
+
+        internal IntPtr Context => m_context;
+
+        internal IntPtr Card => m_card;
+
+        /// <summary>
+        /// The card's answer to reset.
+        /// </summary>
+        internal byte[] GetAtr()
+        {
+            var length = 36;
+            var atr = new byte[length];
+            Check(SCardGetAttrib(m_card, SCARD_ATTR_ATR_STRING, atr, ref length), "SCardGetAttrib(ATR)");
+            return atr[..length];
         }
 
         /// <summary>
-        /// Wraps a test-supplied native connection by reinterpreting it as the internal connection
-        /// type.
+        /// Starts a card transaction, as the callers of a card minidriver must; Dispose ends it.
         /// </summary>
-        public unsafe SmartCardConnection(TestSupportConnection* con) : this((std.NativeConnection*)con)
+        internal Transaction BeginTransaction()
         {
+            Check(SCardBeginTransaction(m_card), "SCardBeginTransaction");
+            return new Transaction(m_card);
         }
 
-        /// <summary>
-        /// The pointer stays valid only until Dispose; callers must not hold it past that point.
-        /// </summary>
-        internal unsafe std.NativeConnection* GetImplPtr()
+        internal readonly struct Transaction(IntPtr card) : IDisposable
         {
-            return m_implPtr;
+            public void Dispose() => SCardEndTransaction(card, SCARD_LEAVE_CARD);
         }
 
-        [HandleProcessCorruptedStateExceptions]
-        protected void Dispose([MarshalAs(UnmanagedType.U1)]bool disposing)
+        private void __dtorDtr()
         {
-            // Both branches do the same release, so explicit and finalizer disposal behave alike.
-            if (disposing)
+            // The card is released before its context, and the handles are cleared so a second
+            // Dispose does nothing.
+            if (m_card != IntPtr.Zero)
             {
-                __dtorDtr();
+                SCardDisconnect(m_card, SCARD_LEAVE_CARD);
             }
-            else
+            if (m_context != IntPtr.Zero)
             {
-                __dtorDtr();
+                SCardReleaseContext(m_context);
             }
+            m_card = m_context = IntPtr.Zero;
         }
 
         public void Dispose()
         {
-            // SuppressFinalize comes after the release so a finalizer cannot free the memory a
-            // second time.
-            Dispose(true);
-            GC.SuppressFinalize(this);
+            __dtorDtr();
             GC.KeepAlive(this);
         }
     }

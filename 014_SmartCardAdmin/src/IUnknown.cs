@@ -1,8 +1,0 @@
-using System.Runtime.CompilerServices;
-using System.Runtime.InteropServices;
-
-[NativeCppClass]
-[StructLayout(LayoutKind.Sequential, Size = 8)]
-internal unsafe struct IUnknown
-{
-}
