@@ -21,6 +21,7 @@ namespace NextVscPacket
             MESSAGE_SEVERITY = 0xCF,
             RESULT_CODE = 0xD0,
             MESSAGE = 0xD1,
+            APP_ID = 0xD2,
             PROCESS_NAME = 0xD4,
             PROCESS_ID = 0xD6,
             FLAGS = 0xD7,

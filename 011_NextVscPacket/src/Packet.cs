@@ -144,11 +144,7 @@ namespace NextVscPacket
                 {
                     throw new DisconnectedError();
                 }
-                else if (sz < wanted)
-                {
-                    throw new Exception(String.Format("Not able to read {0} bytes", wanted));
-                }
-                data.AddRange(data_bytes);
+                data.AddRange(data_bytes.Take(sz));
                 if (Tlv.ContainsFullTlv(data.ToArray(), out var tlvSize))
                 {
                     break;

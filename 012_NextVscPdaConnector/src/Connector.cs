@@ -96,10 +96,10 @@ namespace NextVscPdaConnector
             // The profile ID is generated here, not by the service, and returned so the caller can
             // delete or look up the profile later.
             var tokenId = Guid.NewGuid();
-            var requestPacket = CreateProfileRequest(Packet.Code.VscCreateProfile, tokenId);
-            requestPacket.values.Add(new Data(Data.Code.Label, Encoding.UTF8.GetBytes(profileName)));
-            requestPacket.values.Add(new Data(Data.Code.Pin, pin));
-            requestPacket.values.Add(new Data(Data.Code.AdminKey, adminKey));
+            var requestPacket = CreateProfileRequest(Packet.Code.CREATE_TPM_VSC, tokenId);
+            requestPacket.values.Add(new Data(Data.Code.PROFILE_NAME, Encoding.UTF8.GetBytes(profileName)));
+            requestPacket.values.Add(new Data(Data.Code.PIN, pin));
+            requestPacket.values.Add(new Data(Data.Code.ADMIN_KEY, adminKey));
             // Creation gets a much longer timeout than other requests, two minutes against three
             // seconds.
             var timeout = TimeSpan.FromMinutes(2);
@@ -110,7 +110,7 @@ namespace NextVscPdaConnector
         public Task DeleteToken(Guid tokenId)
         {
             var receivedPacketTask = SendRecvRequest(
-                CreateProfileRequest(Packet.Code.VscDeleteProfile, tokenId),
+                CreateProfileRequest(Packet.Code.DESTROY_TPM_VSC, tokenId),
                 TimeSpan.FromSeconds(30));
             return receivedPacketTask;
         }
@@ -118,47 +118,47 @@ namespace NextVscPdaConnector
         public async Task<string> FetchReaderDeviceInstanceId(Guid tokenId)
         {
             var responsePacket = await SendRecvRequest(
-                CreateProfileRequest(Packet.Code.VscGetDeviceInstanceIdForProfile, tokenId),
+                CreateProfileRequest(Packet.Code.READER_DEVICE_INSTANCE_ID, tokenId),
                 TimeSpan.FromSeconds(3));
             // The reply must contain a DeviceInstanceId value; it is decoded as ASCII.
-            return Encoding.ASCII.GetString(responsePacket.Get(Data.Code.DeviceInstanceId).value);
+            return Encoding.ASCII.GetString(responsePacket.Get(Data.Code.READER_DEVICE_INSTANCE_ID).value);
         }
 
         public async Task<bool> TokenExists(Guid tokenId)
         {
-            var responsePacket = await SendRecvRequest(Packet.Code.VscGetProfiles, TimeSpan.FromSeconds(3));
+            var responsePacket = await SendRecvRequest(Packet.Code.PROFILE_IDS, TimeSpan.FromSeconds(3));
             // A profile with no matching ProfileId entry gives false rather than an exception.
             return responsePacket.values.
-              Where(value => value.tag == Data.Code.ProfileId).
+              Where(value => value.tag == Data.Code.PROFILE_ID).
               Any(value => tokenId.Equals(value.GetGuid()));
         }
 
         private async Task<Version> FetchNextVscVersion()
         {
-            var responsePacket = await SendRecvRequest(Packet.Code.VscGetVersion, TimeSpan.FromSeconds(3));
-            if (!responsePacket.Has(Data.Code.Version))
+            var responsePacket = await SendRecvRequest(Packet.Code.VERSION, TimeSpan.FromSeconds(3));
+            if (!responsePacket.Has(Data.Code.VERSION_CODE))
             {
                 throw new ResponseException("NextVscVersion response contains no version");
             }
             // The version text must parse as System.Version, else the constructor throws.
-            return new Version(Encoding.ASCII.GetString(responsePacket.Get(Data.Code.Version).value));
+            return new Version(Encoding.ASCII.GetString(responsePacket.Get(Data.Code.VERSION_CODE).value));
         }
 
         private async Task<Version> FetchProtocolVersion()
         {
-            var responsePacket = await SendRecvRequest(Packet.Code.VscGetProtocolVersion, TimeSpan.FromSeconds(3));
-            if (!responsePacket.Has(Data.Code.Version))
+            var responsePacket = await SendRecvRequest(Packet.Code.APP_PROTOCOL_VERSION, TimeSpan.FromSeconds(3));
+            if (!responsePacket.Has(Data.Code.VERSION_CODE))
             {
                 throw new ResponseException("ProtocolVersion response contains no version");
             }
-            return new Version(Encoding.ASCII.GetString(responsePacket.Get(Data.Code.Version).value));
+            return new Version(Encoding.ASCII.GetString(responsePacket.Get(Data.Code.VERSION_CODE).value));
         }
 
         private static Packet CreateProfileRequest(Packet.Code code, Guid profileId)
         {
             return new Packet()
             {
-                code = code, values = { new Data(Data.Code.ProfileId, profileId) }
+                code = code, values = { new Data(Data.Code.PROFILE_ID, profileId) }
             };
         }
 
@@ -186,31 +186,31 @@ namespace NextVscPdaConnector
 
         private void SendAppId()
         {
-            var p = new Packet { code = Packet.Code.VscInitialize };
-            p.values.Add(new Data { tag = Data.Code.AppId, value = Encoding.UTF8.GetBytes("PDA") });
+            var p = new Packet { code = Packet.Code.APP_ID };
+            p.values.Add(new Data { tag = Data.Code.APP_ID, value = Encoding.UTF8.GetBytes("PDA") });
             SendPacket(p);
         }
 
         /// <summary>
         /// Error packets are checked first because their code never equals the request code; an
-        /// UnknownProfileIdException result maps to UnknownTokenIdException, any other code to
+        /// UNKNOWN_PROFILE_ID result maps to UnknownTokenIdException, any other code to
         /// ResponseException with the optional message.
         /// </summary>
         private static void HandleErrors(Packet response, Packet.Code expectedCode)
         {
-            if (response.code == Packet.Code.Error)
+            if (response.code == Packet.Code.ERROR)
             {
-                var resultCode = (Data.ResultCode)response.Get(Data.Code.ResultCode).GetInt();
-                if (resultCode == Data.ResultCode.UnknownProfileIdException)
+                var resultCode = (Data.ResultCode)response.Get(Data.Code.RESULT_CODE).GetInt();
+                if (resultCode == Data.ResultCode.UNKNOWN_PROFILE_ID)
                 {
                     throw new UnknownTokenIdException();
                 }
                 else
                 {
                     string message = null;
-                    if (response.Has(Data.Code.Message))
+                    if (response.Has(Data.Code.MESSAGE))
                     {
-                        message = Encoding.UTF8.GetString(response.Get(Data.Code.Message).value);
+                        message = Encoding.UTF8.GetString(response.Get(Data.Code.MESSAGE).value);
                     }
                     throw new ResponseException($"Error response. Result code: {resultCode}. {message ?? ""}");
                 }

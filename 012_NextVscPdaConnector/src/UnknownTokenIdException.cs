@@ -1,7 +1,7 @@
 namespace NextVscPdaConnector
 {
     /// <summary>
-    /// Raised when an error response carries the UnknownProfileIdException result code, so callers
+    /// Raised when an error response carries the UNKNOWN_PROFILE_ID result code, so callers
     /// can tell a missing profile apart from other errors.
     /// </summary>
     public class UnknownTokenIdException : ResponseException

@@ -234,7 +234,7 @@ namespace NextVscPacket.BerTlv
 
                 if ((rawTlv[i] & 0x80) != 0)
                 {
-                    var count = rawTlv[i] & 0x1F;
+                    var count = rawTlv[i] & 0x7F;
                     if (count > 4 || count > rawTlv.Length - i - 1)
                     {
                         throw new Exception(string.Format("Invalid TLV length field size: {0}", count));
@@ -309,7 +309,7 @@ namespace NextVscPacket.BerTlv
                 var lengthOffset = i;
                 if (multibyte_length)
                 {
-                    var count = rawTlv[i] & 0x1F;
+                    var count = rawTlv[i] & 0x7F;
                     if (count > 4)
                     {
                         throw new Exception(string.Format("Invalid TLV length field size: {0}", count));
@@ -363,7 +363,7 @@ namespace NextVscPacket.BerTlv
         public static byte[] SaveInt(int value)
         {
             var n = 1;
-            while (n <= 4)
+            while (n < 4)
             {
                 if ((value >> (8 * n)) == 0) break;
                 n++;
