@@ -21,6 +21,11 @@ public enum ErrorDetail
     HermodNotAvailable,
 
     /// <summary>
+    /// The user cancelled or rejected the request or one of its dialogs
+    /// </summary>
+    UserCanceled = 3,
+
+    /// <summary>
     /// From here on values are explicit and leave gaps, so existing numbers must not be changed or
     /// reused.
     /// </summary>

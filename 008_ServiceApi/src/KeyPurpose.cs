@@ -28,5 +28,10 @@ public enum KeyPurpose
     /// <summary>
     /// Key is being installed
     /// </summary>
-    Installation
+    Installation,
+
+    /// <summary>
+    /// Key is newly created for a certificate request
+    /// </summary>
+    Exchange
 }
