@@ -1,6 +1,5 @@
 using Newtonsoft.Json.Linq;
 using ServiceApi;
-using ServiceApi.Certified;
 using System;
 using System.Collections.Generic;
 using System.Linq;

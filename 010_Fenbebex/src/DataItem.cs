@@ -49,18 +49,18 @@ public readonly struct DataItem(string key, byte[] data, ContentType contentType
     public static ContentType ParseContentType(string text)
         => text switch
         {
-            "text/plain" => ContentType.Text,
-            "text/utf8" => ContentType.Utf8,
-            "image/png" => ContentType.Png,
-            "image/jpeg" => ContentType.Jpeg,
-            "image/jpg" => ContentType.Jpeg,
-            _ => ContentType.Text,
+            "text/plain" => ContentType.plain_text,
+            "text/utf8" => ContentType.utf8_text,
+            "image/png" => ContentType.image_png,
+            "image/jpeg" => ContentType.image_jpg,
+            "image/jpg" => ContentType.image_jpg,
+            _ => ContentType.plain_text,
         };
 
     public bool IsText()
         => Type switch
         {
-            ContentType.Text or ContentType.Utf8 => true,
+            ContentType.plain_text or ContentType.utf8_text => true,
             _ => false
         };
 
@@ -80,7 +80,7 @@ public readonly struct DataItem(string key, byte[] data, ContentType contentType
     public bool IsImage()
         => Type switch
         {
-            ContentType.Png or ContentType.Jpeg => true,
+            ContentType.image_png or ContentType.image_jpg => true,
             _ => false
         };
 

@@ -100,11 +100,11 @@ namespace Fenbebex
                 // Hyphens become underscores so that names such as "RSA-OAEP" can match enum
                 // members like RSA_OAEP.
                 if (!Enum.TryParse(alg.Replace('-', '_'), out JweAlgorithm algo))
-                    throw new ParseException(ErrorDetail.InvalidParameter, $"Unrecognized {nameof(JweAlgorithm)} '{alg}'.");
+                    throw new ParseException(ErrorDetail.UnexpectedMessageParam, $"Unrecognized {nameof(JweAlgorithm)} '{alg}'.");
                 Algorithm = algo;
                 string enc = header["enc"].ToString();
                 if (!Enum.TryParse(enc.Replace("-", "_"), out JweEncryption encryption))
-                    throw new ParseException(ErrorDetail.InvalidParameter, $"Unrecognized {nameof(JweEncryption)} '{enc}'.");
+                    throw new ParseException(ErrorDetail.UnexpectedMessageParam, $"Unrecognized {nameof(JweEncryption)} '{enc}'.");
                 Encryption = encryption;
             }
 
@@ -114,7 +114,7 @@ namespace Fenbebex
                 // A JWE in compact serialization has exactly five dot-separated parts: header,
                 // encrypted key, IV, ciphertext and tag.
                 if (tokens.Length != 5)
-                    throw new ParseException(ErrorDetail.InvalidEncryptedPin, "'encryptedpin' field has illegal number of tokens.");
+                    throw new ParseException(ErrorDetail.UnexpectedMessageParam, "'encryptedpin' field has illegal number of tokens.");
                 // Only the first part, the protected header, is Base64Url-decoded and parsed as
                 // JSON.
                 return JsonConvert.DeserializeObject<JObject>(Encoding.ASCII.GetString(Base64Url.Decode(tokens[0])));

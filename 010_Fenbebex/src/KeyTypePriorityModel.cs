@@ -34,9 +34,9 @@ namespace Fenbebex
             {
                 switch (size)
                 {
-                    case 2048: return KeyTypeAndSize.Rsa_2048;
-                    case 3072: return KeyTypeAndSize.Rsa_3072;
-                    case 4096: return KeyTypeAndSize.Rsa_4096;
+                    case 2048: return KeyTypeAndSize.Rsa2k;
+                    case 3072: return KeyTypeAndSize.Rsa3k;
+                    case 4096: return KeyTypeAndSize.Rsa4k;
                 }
             }
             throw new ArgumentException("Only 2048, 3072 and 4096 bit RSA keys are supported");

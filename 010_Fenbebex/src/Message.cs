@@ -54,7 +54,7 @@ namespace Fenbebex
                 return t;
             if (def != null)
                 return def;
-            throw new ServiceApiException(ErrorDetail.JsonParseError, "Missing or invalid field: " + field);
+            throw new ServiceApiException(ErrorDetail.UnexpectedMessageParam, "Missing or invalid field: " + field);
         }
 
         /// <summary>

@@ -15,17 +15,17 @@ static class SignFormatConverter
     const string HermodStringRaw = "raw";
 
     /// <summary>
-    /// Matching is exact and case sensitive, so "JWS" is rejected with INVALID_SIGNATURE_FORMAT.
+    /// Matching is exact and case sensitive, so "JWS" is rejected with UnexpectedMessageParam.
     /// </summary>
     internal static SignFormat ParseHermodString(string s)
     {
         return s switch
         {
-            HermodStringJws => SignFormat.JSON_Web_Signing,
-            HermodStringPkcs7 => SignFormat.PKCS7,
-            HermodStringXmlDsig => SignFormat.XML_DSig,
+            HermodStringJws => SignFormat.Jws,
+            HermodStringPkcs7 => SignFormat.Pkcs7,
+            HermodStringXmlDsig => SignFormat.XmlDsig,
             HermodStringRaw => SignFormat.Raw,
-            _ => throw new ParseException(ErrorDetail.INVALID_SIGNATURE_FORMAT, $"Unexpected signature format: '{s}'")
+            _ => throw new ParseException(ErrorDetail.UnexpectedMessageParam, $"Unexpected signature format: '{s}'")
         };
     }
 
@@ -36,9 +36,9 @@ static class SignFormatConverter
     {
         return value switch
         {
-            SignFormat.JSON_Web_Signing => HermodStringJws,
-            SignFormat.PKCS7 => HermodStringPkcs7,
-            SignFormat.XML_DSig => HermodStringXmlDsig,
+            SignFormat.Jws => HermodStringJws,
+            SignFormat.Pkcs7 => HermodStringPkcs7,
+            SignFormat.XmlDsig => HermodStringXmlDsig,
             SignFormat.Raw => HermodStringRaw,
             _ => throw new InvalidOperationException($"Unknown SignFormat: {value}")
         };

@@ -20,19 +20,19 @@ static class SignMechanismConverter
     const string HermodStringRSA_SHA256 = "RSA-SHA256";
 
     /// <summary>
-    /// Matching is exact and case sensitive. An unknown name reports INVALID_SIGNATURE_FORMAT, the
+    /// Matching is exact and case sensitive. An unknown name reports UnexpectedMessageParam, the
     /// same detail used for a bad format.
     /// </summary>
     public static SignMechanism ParseHermodString(string s)
     {
         return s switch
         {
-            HermodStringES256 => SignMechanism.ECDSA_SHA256,
-            HermodStringPS256 => SignMechanism.RSASSA_PSS,
-            HermodStringRS256 => SignMechanism.RSASSA_PKCS1_v1_5_SHA256,
-            HermodStringCKM_SHA256_RSA_PKCS => SignMechanism.ALT_RSASSA_PKCS1_v1_5_SHA256,
+            HermodStringES256 => SignMechanism.ES256,
+            HermodStringPS256 => SignMechanism.PS256,
+            HermodStringRS256 => SignMechanism.RS256,
+            HermodStringCKM_SHA256_RSA_PKCS => SignMechanism.CKM_SHA256_RSA_PKCS,
             HermodStringRSA_SHA256 => SignMechanism.RSA_SHA256,
-            _ => throw new ParseException(ErrorDetail.INVALID_SIGNATURE_FORMAT, $"Unexpected mechanism format: '{s}'")
+            _ => throw new ParseException(ErrorDetail.UnexpectedMessageParam, $"Unexpected mechanism format: '{s}'")
         };
     }
 
@@ -40,10 +40,10 @@ static class SignMechanismConverter
     {
         return value switch
         {
-            SignMechanism.ECDSA_SHA256 => HermodStringES256,
-            SignMechanism.RSASSA_PSS => HermodStringPS256,
-            SignMechanism.RSASSA_PKCS1_v1_5_SHA256 => HermodStringRS256,
-            SignMechanism.ALT_RSASSA_PKCS1_v1_5_SHA256 => HermodStringCKM_SHA256_RSA_PKCS,
+            SignMechanism.ES256 => HermodStringES256,
+            SignMechanism.PS256 => HermodStringPS256,
+            SignMechanism.RS256 => HermodStringRS256,
+            SignMechanism.CKM_SHA256_RSA_PKCS => HermodStringCKM_SHA256_RSA_PKCS,
             SignMechanism.RSA_SHA256 => HermodStringRSA_SHA256,
             _ => throw new InvalidOperationException($"Unknown SignMechanism: {value}")
         };

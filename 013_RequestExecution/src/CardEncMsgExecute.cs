@@ -41,7 +41,7 @@ internal static class CardEncMsgExecute
             Log.Error("Card encoding script failed", ex);
             // The whole exception is serialized to JSON and sent back as the error detail.
             var str = JsonConvert.SerializeObject(ex);
-            return MessageResponse.CreateErrorResponse(Error.CardEncodingFailed, str);
+            return MessageResponse.CreateErrorResponse(Error.PencodeScriptError, str);
         }
     }
 

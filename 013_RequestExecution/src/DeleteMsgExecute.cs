@@ -8,13 +8,13 @@ internal static class DeleteMsgExecute
 {
     /// <summary>
     /// Removes every stored profile for the card; a profile/card pair with no stored profile is
-    /// answered as restricted, not as an error.
+    /// answered with TokenNotFound.
     /// </summary>
     public static async Task<MessageResponse> Execute(DeleteMessage msg)
     {
         if (!ProfileStore.TryGetStored(msg.ProfileId, msg.SmartCardId, out var profile))
         {
-            return MessageResponse.CreateErrorResponse(Error.Smartcard_restricted, "");
+            return MessageResponse.CreateErrorResponse(Error.TokenNotFound, "");
         }
         await ProfileStore.RemoveAll(profile);
         return MessageResponse.CreateSuccessWithReasonResponse(string.Empty);

@@ -19,7 +19,7 @@ internal static class ImportCertMsgExecute
     {
         if (!ProfileStore.TryGetStored(msg.ProfileId, msg.SmartCardId, out var profile))
         {
-            return MessageResponse.CreateErrorResponse(Error.Smartcard_restricted, "");
+            return MessageResponse.CreateErrorResponse(Error.TokenNotFound, "");
         }
         // An empty certificate list succeeds without opening the key manager or decrypting the
         // PIN.
@@ -36,7 +36,7 @@ internal static class ImportCertMsgExecute
             var keyId = msg.P12EncPin.KeyIdentifier;
 
             // The PIN key must already be in the profile's key set; if not, the outer catch
-            // returns Smartcard_error.
+            // returns ImportErrorSeeLogForDetail.
             if (!keyManager.Keys.TryGet(keyId, out KeyInformation? pinKeyInfo))
             {
                 throw new InvalidOperationException("Key for PIN decoding not found: " + keyId);
@@ -65,7 +65,7 @@ internal static class ImportCertMsgExecute
         catch (Exception ex)
         {
             Log.Error("P12 import failed", ex);
-            return MessageResponse.CreateErrorResponse(Error.Smartcard_error, "");
+            return MessageResponse.CreateErrorResponse(Error.ImportErrorSeeLogForDetail, "");
         }
     }
 
@@ -88,7 +88,7 @@ internal static class ImportCertMsgExecute
     {
         if (!ProfileStore.TryGetStored(msg.ProfileId, msg.SmartCardId, out var profile))
         {
-            throw new ServiceApiException(Error.Smartcard_restricted);
+            throw new ServiceApiException(Error.TokenNotFound);
         }
         return new ProfileRequest(profile, accept)
         {

@@ -72,16 +72,16 @@ namespace RequestExecution
                         // below.
                         var (err, message) = await MessageBox.ProcessLocation(address, TimeSpan.FromSeconds(100))
                             .ConfigureAwait(true);
-                        if (err != ErrorDetail.Ok)
+                        if (err != ErrorDetail.NoError)
                         {
-                            _linkActivSignals.FirstMessageFailed(ServiceApiResultCode.Fatal);
+                            _linkActivSignals.FirstMessageFailed(ServiceApiResultCode.Error);
                             break;
                         }
 
                         if (message is PEncodeMessage)
                         {
                             // We don't have a message box, so the encoding script can't be executed
-                            _linkActivSignals.FirstMessageFailed(ServiceApiResultCode.Fatal);
+                            _linkActivSignals.FirstMessageFailed(ServiceApiResultCode.Error);
                             throw new ArgumentException($"PEncodeMessage message from Uri {url} need a message box to operate");
                         }
 
@@ -101,7 +101,7 @@ namespace RequestExecution
             // This wait is longer than the message box's own timeout, so a server-side timeout
             // arrives as an error code instead of being cut short here.
             var (err, message) = await messageBox.PollMessageAsync(TimeSpan.FromSeconds(11)); // Allow message box to timeout first
-            if (err != ErrorDetail.Ok)
+            if (err != ErrorDetail.NoError)
             {
                 throw new ServiceApiException(err);
             }
@@ -164,9 +164,9 @@ namespace RequestExecution
                     // Always delete
                     var deletaReply = await DeleteMsgExecute.Execute(deleteMessage);
                     var result = await MessageBox.Respond(deleteMessage, deletaReply).ConfigureAwait(true);
-                    if (deletaReply.ResultCode != ErrorDetail.Ok)
+                    if (deletaReply.ResultCode != ErrorDetail.NoError)
                     {
-                        var resultCode = new ServiceApiResult(ServiceApiResultCode.Fatal, deletaReply.ResultCode, deletaReply.Reason);
+                        var resultCode = new ServiceApiResult(ServiceApiResultCode.Error, deletaReply.ResultCode, deletaReply.Reason);
                         _linkActivSignals.HandleDelete(resultCode);
                     }
                     else
@@ -182,9 +182,9 @@ namespace RequestExecution
                     // Always send ok
                     var pingReply = PingMsgExecute.Execute(pingMessage);
                     var result = await MessageBox.Respond(pingMessage, pingReply).ConfigureAwait(true);
-                    if (pingReply.ResultCode != ErrorDetail.Ok)
+                    if (pingReply.ResultCode != ErrorDetail.NoError)
                     {
-                        var resultCode = new ServiceApiResult(ServiceApiResultCode.Fatal, pingReply.ResultCode, pingReply.Reason);
+                        var resultCode = new ServiceApiResult(ServiceApiResultCode.Error, pingReply.ResultCode, pingReply.Reason);
                         _linkActivSignals.HandlePing(resultCode);
                     }
                     else
@@ -257,7 +257,7 @@ namespace RequestExecution
                     case PEncodeMessage.CommandType.Execute:
                     {
                         var (err, msg) = await msgBox.PollMessageAsync().ConfigureAwait(true);
-                        if (err != ErrorDetail.Ok)
+                        if (err != ErrorDetail.NoError)
                         {
                             _linkActivSignals.ReportError($"Poll next message failed with error code '{err}'");
                             return;
@@ -314,7 +314,7 @@ namespace RequestExecution
 
                 _finalized = true;
 
-                _progress.Report(ProgressState.RollingBack);
+                _progress.Report(ProgressState.ProvisionRollback);
 
                 Log.Warn("Rolling back profile provisioning");
 
@@ -334,7 +334,7 @@ namespace RequestExecution
 
                 var MessageBox = new MessageBox(_target.Profile.BoxUri, _target.Profile.Token);
 
-                _progress.Report(ProgressState.Provisioning);
+                _progress.Report(ProgressState.CreatingKey);
 
                 var signedKeys = await ProvMsgExecute.CreateKeys(_keys, provMsg, _target.Profile);
 
@@ -342,13 +342,13 @@ namespace RequestExecution
 
                 var sig = ProvMsgExecuteResponse.SignResponseWithIdmKey(payload.Payload, provMsg);
 
-                _progress.Report(ProgressState.Saving);
+                _progress.Report(ProgressState.WaitingForServerRequestResponse);
 
                 var result = await MessageBox.Respond(provMsg, MessageResponse.CreateSuccessResponse(sig));
-                // Only a Fatal result stops the flow. It is thrown as ServerSideErrorException, so
+                // Only an Error result stops the flow. It is thrown as ServerSideErrorException, so
                 // HandleProvRequest returns that result without sending a second error reply;
                 // disposal still rolls back.
-                if (result.ResultCode == ServiceApiResultCode.Fatal)
+                if (result.ResultCode == ServiceApiResultCode.Error)
                 {
                     throw new ServerSideErrorException(result);
                 }
@@ -358,7 +358,7 @@ namespace RequestExecution
 
             public async Task Handle(ImportCertMessage certMsg)
             {
-                _progress.Report(ProgressState.Finalizing);
+                _progress.Report(ProgressState.InstallingCertificate);
 
                 await ProvMsgExecute.InstallKeys(_keys!, certMsg, _target.Profile);
 
@@ -412,7 +412,7 @@ namespace RequestExecution
 
                 await handler.Handle(certMsg);
 
-                progress.Report(ProgressState.Saving);
+                progress.Report(ProgressState.WaitingForServerRequestResponse);
 
                 var result = await MessageBox.Respond(msgInfo, MessageResponse.Success());
 
@@ -437,8 +437,8 @@ namespace RequestExecution
                 //
                 Log.Error("Error handling request", e);
                 // A ServiceApiException keeps its own error detail; any other exception is
-                // reported as ClientError. The full exception text is sent as the reason.
-                serviceApiResult = ServiceApiResult.NewError(((e as ServiceApiException)?.Result?.ErrorDetail ?? ErrorDetail.ClientError), e.ToString());
+                // reported as ErrorInExecute. The full exception text is sent as the reason.
+                serviceApiResult = ServiceApiResult.NewError(((e as ServiceApiException)?.Result?.ErrorDetail ?? ErrorDetail.ErrorInExecute), e.ToString());
                 // The error reply goes to the last message received, which is the provisioning
                 // message or, once it has arrived, the certificate message.
                 await MessageBox.Respond(msgInfo, MessageResponse.Error(serviceApiResult));
@@ -452,7 +452,7 @@ namespace RequestExecution
             var res = await MessageBox.Respond(message, reply);
             // The application quits only if the server did not reject the reply as fatal, so a
             // fatal error stays visible to the user.
-            if (res.ResultCode != ServiceApiResultCode.Fatal)
+            if (res.ResultCode != ServiceApiResultCode.Error)
             {
                 QuitIfRequested(message);
             }
@@ -495,9 +495,9 @@ namespace RequestExecution
 
             var result = await FinalRespond(msg, reply);
 
-            // A failed execution is reported as Fatal even if the reply was delivered, so the
+            // A failed execution is reported as Error even if the reply was delivered, so the
             // caller sees the local failure and not the delivery result.
-            return reply.ResultCode == ErrorDetail.Ok ? result : new ServiceApiResult(ServiceApiResultCode.Fatal, reply.ResultCode, reply.Reason);
+            return reply.ResultCode == ErrorDetail.NoError ? result : new ServiceApiResult(ServiceApiResultCode.Error, reply.ResultCode, reply.Reason);
         }
 
         private static async Task<ServiceApiResult> AcceptImportCertificate(ImportCertMessage msg, IProgress<ProgressState> progress)
@@ -506,7 +506,7 @@ namespace RequestExecution
 
             using var pinCacheScope = PinAdmin.CachePins();
 
-            progress.Report(ProgressState.UploadingCerts);
+            progress.Report(ProgressState.InstallingCertificate);
 
             var reply = await ImportCertMsgExecute.Execute(msg);
 
@@ -514,13 +514,13 @@ namespace RequestExecution
 
             // The same rule applies as for signing: a local failure overrides a successful
             // delivery.
-            return reply.ResultCode == ErrorDetail.Ok ? result : new ServiceApiResult(ServiceApiResultCode.Fatal, reply.ResultCode, reply.Reason);
+            return reply.ResultCode == ErrorDetail.NoError ? result : new ServiceApiResult(ServiceApiResultCode.Error, reply.ResultCode, reply.Reason);
         }
 
         private void StartProfileRequest(ProfileRequest req, Message message)
         {
             // Every profile request gets a reject action that answers the server with
-            // UserInputError "Rejected".
+            // UserCanceled "Rejected".
             req.RejectFun = () => RejectMessage(message);
             _linkActivSignals.HandleProfileRequest(req);
         }
@@ -529,7 +529,7 @@ namespace RequestExecution
         {
             Log.Info($"Request rejected.");
 
-            var response = MessageResponse.CreateErrorResponse(ErrorDetail.UserInputError, "Rejected");
+            var response = MessageResponse.CreateErrorResponse(ErrorDetail.UserCanceled, "Rejected");
 
             return FinalRespond(message, response);
         }

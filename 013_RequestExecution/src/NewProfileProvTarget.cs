@@ -41,11 +41,11 @@ class NewProfileProvTarget : IProvTarget
         var profile = Profile;
         (profile.BoxUri, profile.Token) = box;
 
-        // Virtual smart card profiles report date and time sync first; others go straight to
-        // submit.
+        // Virtual smart card profiles report the card's creation first; others go straight to
+        // key creation.
         progress.Report(profile.Type.IsVscType()
-            ? ProgressState.SynchronizeDateTime
-            : ProgressState.Submit);
+            ? ProgressState.CreatingVirtualSmartCard
+            : ProgressState.CreatingKey);
         await profile.ProvideToken(_provMsg);
     }
 

@@ -21,7 +21,7 @@ static class PinMsgExecute
         {
             if (!ProfileStore.TryGetStored(spin.ProfileId, spin.SmartCardId, out var profile))
             {
-                throw new ServiceApiException(ErrorDetail.ProfileNotFound);
+                throw new ServiceApiException(ErrorDetail.TokenNotFound);
             }
 
             if (!profile.Type.IsVscType())
@@ -48,7 +48,7 @@ static class PinMsgExecute
                 ["nonce"] = Convert.ToBase64String(sc.GetChallenge()),
             });
             var resetOk = await MessageBox.Respond(ri, getChallengeResponse);
-            if (resetOk.ResultCode == ServiceApiResultCode.Failure)
+            if (resetOk.ResultCode == ServiceApiResultCode.Error)
             {
                 // A server-side failure is returned as is, without sending another error response
                 // back.
@@ -65,10 +65,10 @@ static class PinMsgExecute
             {
                 case PinStatus.Ok:
                     break;
-                case PinStatus.InvalidPin:
-                    throw new ServiceApiException(ErrorDetail.InvalidPin);
+                case PinStatus.Complexity:
+                    throw new ServiceApiException(ErrorDetail.PinComplexityFailure);
                 default:
-                    throw new ServiceApiException(ErrorDetail.SmartCardChangePinFailed);
+                    throw new ServiceApiException(ErrorDetail.PinResetFailure);
             }
 
             await MessageBox.Respond(ri, MessageResponse.Success());
@@ -83,9 +83,9 @@ static class PinMsgExecute
         {
             Logger.Log.Error("PIN reset failed", ex);
             // Only ServiceApiException carries a specific error detail; any other exception is
-            // reported as Undefined.
+            // reported as ErrorInExecute.
             var result = ServiceApiResult.NewError(
-                ((ex as ServiceApiException)?.Result?.ErrorDetail) ?? ErrorDetail.Undefined, ex.ToString());
+                ((ex as ServiceApiException)?.Result?.ErrorDetail) ?? ErrorDetail.ErrorInExecute, ex.ToString());
             await MessageBox.Respond(ri, MessageResponse.Error(result));
             return result;
         }
@@ -95,7 +95,7 @@ static class PinMsgExecute
     {
         if (!ProfileStore.TryGetStored(msg.ProfileId, msg.SmartCardId, out var profile))
         {
-            throw new ServiceApiException(ErrorDetail.ProfileNotFound);
+            throw new ServiceApiException(ErrorDetail.TokenNotFound);
         }
 
         var request = new ProfileRequest(profile, accept)

@@ -91,7 +91,7 @@ public static class Provisioning
         /// </summary>
         public ProfileMetadata TargetProfile => _target ??=
             ProfileStore.Temporary().FirstOrDefault(p => p.Type == msg.Storage) ??
-            throw new ServiceApiException(ErrorDetail.SmartCardNotFound);
+            throw new ServiceApiException(ErrorDetail.AssociatedTokenOrCardNotFound);
 
         bool IProfileProvisioning.CloseApplicationOnSuccess => true;
 
@@ -99,13 +99,13 @@ public static class Provisioning
         {
             ITemporaryProfile temp = TargetProfile;
             // Only YubiKeys on USB can be provisioned through this path.
-            if (temp.TemporaryCardType != SmartCardType.YubiKeyOnUsb)
+            if (temp.TemporaryCardType != SmartCardType.Yubi)
             {
                 throw new InvalidOperationException("Provisioning not supported for card type: " + temp.TemporaryCardType);
             }
 
             // This is currently a preconditions to generate provisioning messages, but here as a safeguard
-            if (ProfileStore.Temporary().Count(p => p.TemporaryCardType == SmartCardType.YubiKeyOnUsb) > 1)
+            if (ProfileStore.Temporary().Count(p => p.TemporaryCardType == SmartCardType.Yubi) > 1)
             {
                 throw new InvalidOperationException("More than one YubiKey is connected to the system");
             }
@@ -116,7 +116,7 @@ public static class Provisioning
                 var cd = new ConfirmationDialog(ConfirmationDialog.Mode.YubiKeyOverrideKeys);
                 if (await cd.Declined())
                 {
-                    throw new ServiceApiException(ErrorDetail.UserDeclined);
+                    throw new ServiceApiException(ErrorDetail.YubiProvisionCancelled);
                 }
             }
 

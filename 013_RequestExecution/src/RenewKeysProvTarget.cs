@@ -27,7 +27,7 @@ class RenewKeysProvTarget : IProvTarget
     public ProfileMetadata Profile => _profile ??=
         ProfileStore.TryGetStored(_renewMsg.ProfileId, out var p)
             ? p
-            : throw new ServiceApiException(ErrorDetail.ProfileNotFound);
+            : throw new ServiceApiException(ErrorDetail.TokenNotFound);
 
     async Task IProvTarget.Initialize(IProgress<ProgressState> progress)
     {

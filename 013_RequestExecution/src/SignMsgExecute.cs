@@ -18,26 +18,26 @@ internal static class SignMsgExecute
     public static async Task<MessageResponse> Execute(SignMessage msg, CertificateInformationModel selected, IKeyAccessor key)
     {
         // TokenNotPresentException and UserCancelException pass through to the caller. Every other
-        // exception becomes an InternalError response with the full exception text.
+        // exception becomes a SigningFailure response with the full exception text.
         try
         {
             // Any other mechanism yields an error response before signing is attempted.
             switch (msg.SigningMechanism)
             {
-                case SignMechanism.Pkcs1 or SignMechanism.Pss or SignMechanism.Cmc or SignMechanism.CmcWithSbjPk:
+                case SignMechanism.RS256 or SignMechanism.PS256 or SignMechanism.CKM_SHA256_RSA_PKCS or SignMechanism.RSA_SHA256:
                     break;
                 default:
-                    return MessageResponse.CreateErrorResponse(ErrorDetail.ErrorMessage,
+                    return MessageResponse.CreateErrorResponse(ErrorDetail.UnexpectedMessageParam,
                                                                $"Unexpected card mechanism: '{msg.SigningMechanism}'");
             }
 
             // JWS signs through the key accessor; the other formats use the selected certificate's
             // key information. An unknown format throws, and the catch turns that into
-            // InternalError.
+            // SigningFailure.
             string signedString =
                     msg.ExpectedSignatureFormat switch
                     {
-                        SignFormat.JWS => await Jws.JwsSign(key, msg.ToBeSigned.GetDataAsBytes(), msg.Fqdn, msg.Nonce, msg.SigningMechanism),
+                        SignFormat.Jws => await Jws.JwsSign(key, msg.ToBeSigned.GetDataAsBytes(), msg.Fqdn, msg.Nonce, msg.SigningMechanism),
                         SignFormat.Pkcs7 => await Pkcs7.Pkcs7Sign(selected.KeyInformation,
                                                                   selected.Certificate,
                                                                   HashAlgorithmNames.Sha256,
@@ -46,35 +46,35 @@ internal static class SignMsgExecute
                                                                   msg.Fqdn,
                                                                   msg.Nonce,
                                                                   msg.SigningMechanism),
-                        SignFormat.XmlDSig => await Xmldsig.XmldsigSign(selected.KeyInformation,
+                        SignFormat.XmlDsig => await Xmldsig.XmldsigSign(selected.KeyInformation,
                                                                         selected.Certificate,
                                                                         msg.ToBeSigned,
                                                                         msg.Fqdn,
                                                                         msg.Nonce),
-                        SignFormat.RAW => await SignRawRSAAsync(selected.KeyInformation,
+                        SignFormat.Raw => await SignRawRSAAsync(selected.KeyInformation,
                                                                 msg.ToBeSigned.GetDataAsBytes(),
                                                                 msg.SigningMechanism),
                         _ => throw new InvalidOperationException(
                                 $"Got enum value not includet in switch {msg.ExpectedSignatureFormat}")
                     };
-            // XmlDSig ignores the requested mechanism and always signs PKCS#1 with SHA-256, so the
-            // response reports pNsc instead.
-            var mechanism = msg.ExpectedSignatureFormat == SignFormat.XmlDSig
-                                    ? SignMechanism.pNsc
+            // XmlDsig ignores the requested mechanism and always signs PKCS#1 with SHA-256, so the
+            // response reports RSA_SHA256 instead.
+            var mechanism = msg.ExpectedSignatureFormat == SignFormat.XmlDsig
+                                    ? SignMechanism.RSA_SHA256
                                     : msg.SigningMechanism;
             return SignResponse.Create(signedString, mechanism, msg, selected.Certificate);
         }
         catch (Exception e) when (e is not (TokenNotPresentException or UserCancelException))
         {
-            return MessageResponse.CreateErrorResponse(ErrorDetail.InternalError, $"Exception while signing: {e}");
+            return MessageResponse.CreateErrorResponse(ErrorDetail.SigningFailure, $"Exception while signing: {e}");
         }
     }
 
     private static async Task<string> SignRawRSAAsync(IKeyInformation key, byte[] tbs, SignMechanism mechanism)
     {
-        // Only Pss selects PSS padding; Pkcs1, Cmc and CmcWithSbjPk all use PKCS#1 v1.5. The hash
-        // is always SHA-256.
-        var padding = mechanism == SignMechanism.Pss
+        // Only PS256 selects PSS padding; RS256, CKM_SHA256_RSA_PKCS and RSA_SHA256 all use PKCS#1
+        // v1.5. The hash is always SHA-256.
+        var padding = mechanism == SignMechanism.PS256
                               ? RSASignaturePadding.Pss
                               : RSASignaturePadding.Pkcs1;
         var signedBytes = await SignAndDecrypt.Sign(key, tbs, HashAlgorithmName.SHA256, padding);

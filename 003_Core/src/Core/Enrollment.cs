@@ -131,9 +131,9 @@ namespace Core
         {
             var algo = args.KeyType switch
             {
-                KeyTypeAndSize.Rsa2048 => new KeyAlgorithm { NCryptName = "RSA", Size = 2048 },
-                KeyTypeAndSize.Rsa3072 => new KeyAlgorithm { NCryptName = "RSA", Size = 3072 },
-                KeyTypeAndSize.Rsa4096 => new KeyAlgorithm { NCryptName = "RSA", Size = 4096 },
+                KeyTypeAndSize.Rsa2k => new KeyAlgorithm { NCryptName = "RSA", Size = 2048 },
+                KeyTypeAndSize.Rsa3k => new KeyAlgorithm { NCryptName = "RSA", Size = 3072 },
+                KeyTypeAndSize.Rsa4k => new KeyAlgorithm { NCryptName = "RSA", Size = 4096 },
                 _ => throw new Exception("Unknown key type: " + args.KeyType),
             };
 
@@ -335,7 +335,7 @@ namespace Core
             {
                 // Software imports always use high-security protection, whatever protection level
                 // was used at key creation.
-                keyContainerName = CertEnroll.ImportPfxToSoftwareStore(args, ProtectionLevel.HighSecurity);
+                keyContainerName = CertEnroll.ImportPfxToSoftwareStore(args, ProtectionLevel.ForcedPassword);
             }
 
             var kc = KeyContainerName.FromString(keyContainerName);

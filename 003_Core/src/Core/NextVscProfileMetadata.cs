@@ -1,4 +1,5 @@
 using Logger;
+using ServiceApi;
 using Task_ = System.Threading.Tasks.Task;
 
 namespace Core;
@@ -27,7 +28,7 @@ public class NextVscProfileMetadata : ProfileMetadata
     protected override async Task_ ProvideTokenImpl(Fenbebex.NewProfileProvMessage msg)
     {
         // Parsed outside the try, so a malformed hex key throws a FormatException instead of
-        // PinProfileProvisioningFailed.
+        // VscCreationFailed.
         var adminKey = Convert.FromHexString(msg.NewAdminKey);
         var defaultPin = new byte[4];
 
@@ -36,7 +37,7 @@ public class NextVscProfileMetadata : ProfileMetadata
             Log.Info("Creating NextVsc virtual smart card...");
 
             // Any failure in creating, claiming or storing the token becomes
-            // PinProfileProvisioningFailed.
+            // VscCreationFailed.
             using var connector = await NextVscPdaConnector.Connector.CreateAndConnect();
             var tokenId = await connector.CreateToken(defaultPin, adminKey, DisplayName);
 
@@ -47,14 +48,14 @@ public class NextVscProfileMetadata : ProfileMetadata
         catch (Exception ex)
         {
             Log.Error("NextVsc token creation failed.", ex);
-            throw new ServiceApiException(ErrorDetail.PinProfileProvisioningFailed);
+            throw new ServiceApiException(ErrorDetail.VscCreationFailed);
         }
 
         // Runs only after the token is claimed and the profile stored. A failure here gives
-        // Internal, and the stored profile stays in place.
+        // PinResetFailure, and the stored profile stays in place.
         if (!await PinAdmin.ResetPin(await ResolveSmartCardReaderName(), adminKey))
         {
-            throw new ServiceApiException(ErrorDetail.Internal);
+            throw new ServiceApiException(ErrorDetail.PinResetFailure);
         }
     }
 

@@ -1,5 +1,6 @@
 using Dskpp;
 using Otp;
+using ServiceApi;
 
 namespace Core;
 

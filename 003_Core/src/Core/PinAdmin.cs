@@ -129,19 +129,19 @@ public static class PinAdmin
 
     private static PinDialogStatus ToPinStatus(PinStatus r) => r switch
     {
-        PinStatus.Success => PinDialogStatus.Success,
-        PinStatus.WrongPin => PinDialogStatus.WrongPin,
+        PinStatus.Ok => PinDialogStatus.Success,
+        PinStatus.Wrong => PinDialogStatus.WrongPin,
         PinStatus.Blocked => PinDialogStatus.Blocked,
-        PinStatus.BadLength => PinDialogStatus.BadPinLength,
+        PinStatus.Complexity => PinDialogStatus.BadPinLength,
         _ => throw new Exception($"Unknown SmartCardAdmin.PinResult: {r}"),
     };
 
     private static PinDialogOptions ToPinOptions(PinOptions o) => o switch
     {
         PinOptions.None => throw new InvalidOperationException("No PIN available for operation"),
-        PinOptions.UserPin => PinDialogOptions.WithPin,
-        PinOptions.AdminKey => PinDialogOptions.WithAdminKey,
-        PinOptions.Both => PinDialogOptions.WithPinOrAdminKey,
+        PinOptions.Primary => PinDialogOptions.WithPin,
+        PinOptions.Signature => PinDialogOptions.WithAdminKey,
+        PinOptions.PrimaryAndSignature => PinDialogOptions.WithPinOrAdminKey,
         _ => throw new Exception($"Unknown SmartCardAdmin.PinOptions: {o}"),
     };
 
@@ -176,7 +176,7 @@ public static class PinAdmin
         using var sc = new SmartCard(con);
 
         var permissions = sc.GetPinPermissions();
-        // permissions.CanBeChanged expresses what admin key/PIN options are required to change the PIN
+        // permissions.CanBeChanged says which PINs (primary, signature) can be changed
         var options = ToPinOptions(permissions.CanBeChanged);
         PinDialogResult OnSubmit(SecurePin pin, SecurePin newPin, bool useSignaturePin)
         {
@@ -198,7 +198,7 @@ public static class PinAdmin
         using var sc = new SmartCard(con);
 
         var permissions = sc.GetPinPermissions();
-        // permissions.CanBeUnblocked expresses what admin key/PIN options are required to unblock the PIN
+        // permissions.CanBeUnblocked says which PINs (primary, signature) can be unblocked
         var options = ToPinOptions(permissions.CanBeUnblocked);
         PinDialogResult OnSubmit(SecurePin puk, SecurePin newPin, bool useSignaturePin)
         {
@@ -241,7 +241,7 @@ public static class PinAdmin
         using var sc = new SmartCard(con);
 
         var r = await Task.Run(() => sc.ChangeAdminKey(ChallengeReponse(sc.GetChallenge(), fromAdminKey), toAdminKey));
-        if(r != PinStatus.Success) {
+        if(r != PinStatus.Ok) {
             Log.Error($"Could not change admin key; status={r}");
             return false;
         }

@@ -103,7 +103,7 @@ namespace Core
             // saved.
             if (!Equals(SmartCardToken.GetSmartCardGuid(name), guid))
             {
-                throw new ServiceApiException(ErrorDetail.SmartCardNotFound);
+                throw new ServiceApiException(ErrorDetail.AssociatedTokenOrCardNotFound);
             }
 
             return Task.FromResult(name);
@@ -206,7 +206,7 @@ namespace Core
             ProfileMetadata p = type switch
             {
                 _ when type.IsMicrosoftVscType() => new VscProfileMetadata(type),
-                ProfileType.CertificateOnlyProfile => new ProfileMetadata(type),
+                ProfileType.Sw => new ProfileMetadata(type),
                 ProfileType.NextVsc => new NextVscProfileMetadata(),
                 _ when type.IsOtpType() => new ProfileMetadata(type),
                 _ => type.IsDeprecatedAsStoredType() ? throw new ProfileTypeDeprecatedException(type) :
@@ -221,10 +221,10 @@ namespace Core
             var type = msg.Storage;
             return type switch
             {
-                ProfileType.MicrosoftVsc => new VscProfileMetadata(ProfileType.MicrosoftVsc, msg),
-                ProfileType.MicrosoftVscDeprecated => new VscProfileMetadata(ProfileType.MicrosoftVscDeprecated, msg),
+                ProfileType.Vsc => new VscProfileMetadata(ProfileType.Vsc, msg),
+                ProfileType.Hybrid => new VscProfileMetadata(ProfileType.Hybrid, msg),
                 ProfileType.NextVsc => new NextVscProfileMetadata(msg),
-                ProfileType.CertificateOnlyProfile => new ProfileMetadata(ProfileType.CertificateOnlyProfile, msg),
+                ProfileType.Sw => new ProfileMetadata(ProfileType.Sw, msg),
                 _ => throw new ArgumentException(
                     $"Provisioning stored profile is not supported for profile type: {type}")
             };
@@ -262,8 +262,8 @@ namespace Core
             return _availableOperations ?? new AvailableOperations
             {
                 DeleteProfile = !_deleteDisabled,
-                ChangePin = Type != ProfileType.CertificateOnlyProfile,
-                Import = Type == ProfileType.MicrosoftVsc
+                ChangePin = Type != ProfileType.Sw,
+                Import = Type == ProfileType.Vsc
             };
         }
 
@@ -288,17 +288,17 @@ namespace Core
         {
             var cardTypeName = cardType switch
             {
-                SmartCardType.CardOs => "CardOS",
-                SmartCardType.Thales => "Thales",
-                SmartCardType.Nxp => "NXP JCOP3",
-                SmartCardType.YubiKey => "YubiKey",
+                SmartCardType.CardOS => "CardOS",
+                SmartCardType.Gemalto => "Thales",
+                SmartCardType.JCOP3 => "NXP JCOP3",
+                SmartCardType.Yubi => "YubiKey",
                 _ => cardType.ToString()
             };
             
             // The reader name is used as issuer and the card model name as display name; the user
             // ID is left empty.
-            var p = CreateLocalProfile(cardType == SmartCardType.YubiKey
-                    ? ProfileType.CertificateOnlyProfileWithYubikey : ProfileType.CertificateOnlyProfileWithJava,
+            var p = CreateLocalProfile(cardType == SmartCardType.Yubi
+                    ? ProfileType.Yubi : ProfileType.Sc,
                 string.Empty, readerName.ToString(), cardTypeName);
             p.TemporaryCardType = cardType;
             p._smartCardReaderName = readerName;

@@ -110,7 +110,7 @@ namespace Core
             // Only stored profiles are checked; keys of temporary profiles do not block the
             // certificate.
             if (Stored().Any(p => p.Keys.All().Any(k => Equals(k.AssociatedCertThumbprint, thumb))))
-                throw new ServiceApiException(ErrorDetail.KeyHasAssociatedCertificate);
+                throw new ServiceApiException(ErrorDetail.CertificateAlreadyUsedInAnotherProfile);
         }
 
         public static List<CertificateInformationModel> GetCertificatesForSignAuth(CertFilterfun filter)

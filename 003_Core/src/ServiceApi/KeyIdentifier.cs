@@ -31,17 +31,17 @@ public readonly struct KeyInformation(
 
     public KeyLocation LocationForDecryption()
     {
-        return new KeyLocation(KeyPurpose.Encryption,ContainerName, providerName);
+        return new KeyLocation(KeyPurpose.Decryption,ContainerName, providerName);
     }
 
     public KeyLocation LocationForDeletion()
     {
-        return new KeyLocation(KeyPurpose.Delete,ContainerName, providerName);
+        return new KeyLocation(KeyPurpose.Deletion,ContainerName, providerName);
     }
 
     public KeyLocation LocationForInstallation()
     {
-        return new KeyLocation(KeyPurpose.Install,ContainerName, providerName);
+        return new KeyLocation(KeyPurpose.Installation,ContainerName, providerName);
     }
 }
 
@@ -90,9 +90,9 @@ public class KeyRepository : IReadOnlyKeyRepository
     {
         return _profileType switch
         {
-            ProfileType.Com or ProfileType.Educational => _scKeyInit,
-            ProfileType.Software => _swKeyInit,
-            ProfileType.Cloud or ProfileType.Hybrid => _scKeyInit with { ContainerNamePrefix = string.Empty },
+            ProfileType.NextVsc or ProfileType.Yubi => _scKeyInit,
+            ProfileType.Sw => _swKeyInit,
+            ProfileType.Vsc or ProfileType.Hybrid => _scKeyInit with { ContainerNamePrefix = string.Empty },
             _ => throw new InvalidOperationException( $"Can not initialize key for profile type: {_profileType}"),
         };
     }
@@ -105,22 +105,22 @@ public class KeyRepository : IReadOnlyKeyRepository
     public void Set(KeyIdentifier id, KeyContainerName keyName, CertificateThumbprint thumb)
     {
         // For Hybrid profiles, the prefix of the container name decides whether a key is treated
-        // as Com or Software. An empty prefix matches any name, so the order of these checks
+        // as NextVsc or Sw. An empty prefix matches any name, so the order of these checks
         // matters.
         ProfileType KeyType()
         {
             var name = keyName.ToString();
             return name switch
             {
-                _ when name.StartsWith(_scKeyInit.ContainerNamePrefix) => ProfileType.Com,
-                _ when name.StartsWith(_swKeyInit.ContainerNamePrefix) => ProfileType.Software,
+                _ when name.StartsWith(_scKeyInit.ContainerNamePrefix) => ProfileType.NextVsc,
+                _ when name.StartsWith(_swKeyInit.ContainerNamePrefix) => ProfileType.Sw,
                 _ => throw new ArgumentException("Unknown key prefix: " + keyName.ToString()),
             };
         }
         var profileType = IsHybrid
             ? KeyType()
             : _profileType;
-        var keyProvider = profileType == ProfileType.Software ? KeyProviderNames.Sw : KeyProviderNames.Sc;
+        var keyProvider = profileType == ProfileType.Sw ? KeyProviderNames.Sw : KeyProviderNames.Sc;
         // Setting an id that already exists replaces its entry.
         _keys[id] = new KeyInformation(id, keyName, thumb, profileType, keyProvider);
     }
