@@ -34,6 +34,8 @@ namespace Fenbebex
         /// </summary>
         public Uri MessageSource => commonParams.MessageSource;
 
+        public string? ExternalId { get; internal set; }
+
         /// <summary>
         /// A missing field with no default throws; a present field of any JSON type is returned as
         /// its string form.

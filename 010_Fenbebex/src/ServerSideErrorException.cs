@@ -10,6 +10,12 @@ namespace Fenbebex
     {
         ServiceApiResult result;
         public ServiceApiResult Result => result;
+
+        public ServerSideErrorException(ServiceApiResult result)
+            : base(result.Argument)
+        {
+            this.result = result;
+        }
     }
 
 
