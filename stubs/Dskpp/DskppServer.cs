@@ -43,7 +43,9 @@ public sealed class ProvisioningServer : IDisposable
     {
         (_clientId, _activationCode, _activationPin, _key) = (clientId, activationCode, activationPin, key);
         using var ecdsa = ECDsa.Create(ECCurve.NamedCurves.nistP256);
-        var request = new CertificateRequest("CN=localhost", ecdsa, HashAlgorithmName.SHA256);
+        // A subject of its own, so a certificate left trusted by an interrupted run is never taken
+        // for this one's issuer.
+        var request = new CertificateRequest($"CN=localhost, OU={Guid.NewGuid():N}", ecdsa, HashAlgorithmName.SHA256);
         var san = new SubjectAlternativeNameBuilder();
         san.AddDnsName("localhost");
         request.CertificateExtensions.Add(san.Build());
