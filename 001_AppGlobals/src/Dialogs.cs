@@ -25,6 +25,13 @@ namespace AppGlobals
             return wnd;
         }
 
+        /// <summary>
+        /// Shows a message over the main window with an OK button and returns at once, without
+        /// waiting for it to be closed.
+        /// </summary>
+        public static void ShowMessageBox(string message, string title) =>
+            _ = new ModalDialog { Title = title, Content = message, CloseButtonText = "OK" }.ShowAsync();
+
         public sealed class ModalDialog : ContentDialog
         {
             /// <summary>

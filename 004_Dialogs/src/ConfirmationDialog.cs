@@ -15,6 +15,7 @@ public sealed class ConfirmationDialog : Microsoft.UI.Xaml.Controls.ContentDialo
     {
         ProfileDelete,
         YubiKeyReset,
+        YubiKeyOverrideKeys,
         AppClose,
     }
     public ConfirmationDialog(Mode mode)
@@ -27,7 +28,7 @@ public sealed class ConfirmationDialog : Microsoft.UI.Xaml.Controls.ContentDialo
         Title = mode switch
         {
             Mode.ProfileDelete => Strings.Localized("Delete_this_profile"),
-            Mode.YubiKeyReset => Strings.Localized("Yubi_Not_Empty"),
+            Mode.YubiKeyReset or Mode.YubiKeyOverrideKeys => Strings.Localized("Yubi_Not_Empty"),
             _ => Title
         };
 
@@ -35,19 +36,21 @@ public sealed class ConfirmationDialog : Microsoft.UI.Xaml.Controls.ContentDialo
         {
             Mode.ProfileDelete => Strings.Localized("Delete"),
             Mode.YubiKeyReset => Strings.Localized("Reset"),
+            Mode.YubiKeyOverrideKeys => Strings.Localized("Override"),
             Mode.AppClose => Strings.Localized("Close_Application"),
             _ => PrimaryButtonText
         };
 
         CloseButtonText = mode switch
         {
-            Mode.ProfileDelete or Mode.YubiKeyReset => Strings.Localized("Cancel"),
+            Mode.ProfileDelete or Mode.YubiKeyReset or Mode.YubiKeyOverrideKeys => Strings.Localized("Cancel"),
             _ => CloseButtonText
         };
 
         Content = mode switch
         {
             Mode.YubiKeyReset => Strings.Localized("Yubi_Will_Be_Reset"),
+            Mode.YubiKeyOverrideKeys => Strings.Localized("Yubi_Keys_Will_Be_Overridden"),
             Mode.AppClose => Strings.Localized("App_Will_Close"),
             _ => Content
         };

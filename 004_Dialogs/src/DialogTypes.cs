@@ -3,6 +3,37 @@ using SmartCardAdmin;
 
 namespace Dialogs;
 
+/// <summary>
+/// Result of one PIN check, as the dialogs show it.
+/// </summary>
+public enum PinDialogStatus
+{
+    Ok,
+    Wrong,
+    Complexity,
+    Blocked
+}
+
+/// <summary>
+/// Picks the PIN or the PUK wording of a result.
+/// </summary>
+public enum PinDialogContext
+{
+    Pin,
+    Puk
+}
+
+/// <summary>
+/// Which PINs a change or unblock dialog offers: the primary PIN, the signature (admin) PIN, or
+/// either of them, chosen with the dialog's check box.
+/// </summary>
+public enum PinDialogOptions
+{
+    WithPin,
+    WithAdminKey,
+    WithPinOrAdminKey
+}
+
 public readonly struct PinDialogResult(PinDialogStatus status, uint? attemptsRemaning = null)
 {
     public readonly PinDialogStatus Status = status;
@@ -48,7 +79,9 @@ public static class Strings
 {
     // Initialize ResourceLoader instance once because creating it repeatedly is expensive operation.
     // However, an alternative to this is to create it right before loading the string.
-    private static readonly Microsoft.Windows.ApplicationModel.Resources.ResourceLoader _resLoader = new();
+    // This library's strings sit under its own name in the app's merged resources.pri.
+    private static readonly Microsoft.Windows.ApplicationModel.Resources.ResourceLoader _resLoader =
+        new(Microsoft.Windows.ApplicationModel.Resources.ResourceLoader.GetDefaultResourceFilePath(), "Dialogs/Resources");
 
     /// <summary>
     /// Localize basic error messages

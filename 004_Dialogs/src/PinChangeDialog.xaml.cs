@@ -1,4 +1,3 @@
-using FluentExplorer;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using SmartCardAdmin;

@@ -129,10 +129,10 @@ public static class PinAdmin
 
     private static PinDialogStatus ToPinStatus(PinStatus r) => r switch
     {
-        PinStatus.Ok => PinDialogStatus.Success,
-        PinStatus.Wrong => PinDialogStatus.WrongPin,
+        PinStatus.Ok => PinDialogStatus.Ok,
+        PinStatus.Wrong => PinDialogStatus.Wrong,
         PinStatus.Blocked => PinDialogStatus.Blocked,
-        PinStatus.Complexity => PinDialogStatus.BadPinLength,
+        PinStatus.Complexity => PinDialogStatus.Complexity,
         _ => throw new Exception($"Unknown SmartCardAdmin.PinResult: {r}"),
     };
 

@@ -105,7 +105,7 @@ public sealed class ServiceApiImpl : OtpServiceImpl, IServiceApi, IOtpService
             {
                 // Just load to see that it works, we won't really use this cert
                 new X509.X509Certificate2(p12Bytes, pwd.ToSecureString());
-                return new PinDialogResult(PinDialogStatus.Success, null);
+                return new PinDialogResult(PinDialogStatus.Ok, null);
             }
             catch (System.Security.Cryptography.CryptographicException)
             {
