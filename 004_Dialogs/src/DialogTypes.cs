@@ -79,9 +79,11 @@ public static class Strings
 {
     // Initialize ResourceLoader instance once because creating it repeatedly is expensive operation.
     // However, an alternative to this is to create it right before loading the string.
-    // This library's strings sit under its own name in the app's merged resources.pri.
-    private static readonly Microsoft.Windows.ApplicationModel.Resources.ResourceLoader _resLoader =
-        new(Microsoft.Windows.ApplicationModel.Resources.ResourceLoader.GetDefaultResourceFilePath(), "Dialogs/Resources");
+    // This library's strings sit under its own name in the app's merged resources.pri. MRT Core is
+    // Windows only: elsewhere there is no loader, and every key falls back to itself.
+    private static readonly Microsoft.Windows.ApplicationModel.Resources.ResourceLoader? _resLoader = OperatingSystem.IsWindows()
+        ? new(Microsoft.Windows.ApplicationModel.Resources.ResourceLoader.GetDefaultResourceFilePath(), "Dialogs/Resources")
+        : null;
 
     /// <summary>
     /// Localize basic error messages
@@ -94,7 +96,7 @@ public static class Strings
         {
             // An empty result is treated like a missing key, and any exception from the loader is
             // swallowed, so both reach the log line below.
-            string value = _resLoader.GetString(key);
+            string value = _resLoader?.GetString(key);
             if (!string.IsNullOrEmpty(value))
             {
                 return value;
