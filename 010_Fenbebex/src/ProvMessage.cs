@@ -14,10 +14,16 @@ public abstract class ProvMessage : Message
     public ProfileId ProfileId { get; }
     public CertificateRequest[] CertificateRequests { get; }
 
+    /// <summary>
+    /// Base64url; the identity manager's key the answer is signed with, empty when none is given.
+    /// </summary>
+    public string IdmKey { get; }
+
     protected ProvMessage(JObject parameters, CommonParams commonParams)
         : base(commonParams)
     {
         ProfileId = ProfileId.FromString(GetString(parameters, "profileid"));
+        IdmKey = GetString(parameters, "idmkey", string.Empty);
         CertificateRequests = Get<JArray>(parameters, "certificaterequests", new JArray())
             .OfType<JObject>().Select(x => new CertificateRequest(x)).ToArray();
     }

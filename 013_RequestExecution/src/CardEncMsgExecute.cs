@@ -4,8 +4,8 @@ using Fenbebex;
 using JsEngineBridge;
 using Logger;
 using Newtonsoft.Json;
-using CardEncMessage = Hermod.PEncodeMessage;
-using CardEncResponse = Hermod.PEncodeResponse;
+using CardEncMessage = Fenbebex.PEncodeMessage;
+using CardEncResponse = Fenbebex.PEncodeResponse;
 using Error = ServiceApi.ErrorDetail;
 
 namespace RequestExecution;
@@ -23,11 +23,11 @@ internal static class CardEncMsgExecute
         {
             switch (message.Command)
             {
-                case CardEncMessage.CommandType.StartScript:
+                case CardEncMessage.CommandType.Start:
                     return CardEncResponse.Create(sessionScriptId, await StartScript(sessionScriptId, message.ScriptsToRun));
-                case CardEncMessage.CommandType.ExecuteScript:
+                case CardEncMessage.CommandType.Execute:
                     return CardEncResponse.Create(sessionScriptId, await ExecuteScript(sessionScriptId, message.ScriptsToRun));
-                case CardEncMessage.CommandType.EndScript:
+                case CardEncMessage.CommandType.End:
                     await EndScript(sessionScriptId);
                     return CardEncResponse.Create(sessionScriptId);
                 default:

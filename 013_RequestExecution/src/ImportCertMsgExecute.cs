@@ -37,7 +37,7 @@ internal static class ImportCertMsgExecute
 
             // The PIN key must already be in the profile's key set; if not, the outer catch
             // returns ImportErrorSeeLogForDetail.
-            if (!keyManager.Keys.TryGet(keyId, out KeyInformation? pinKeyInfo))
+            if (!keyManager.Keys.TryGet(keyId, out KeyInformation pinKeyInfo))
             {
                 throw new InvalidOperationException("Key for PIN decoding not found: " + keyId);
             }

@@ -103,6 +103,7 @@ namespace RequestExecution
             var (err, message) = await messageBox.PollMessageAsync(TimeSpan.FromSeconds(11)); // Allow message box to timeout first
             if (err != ErrorDetail.NoError)
             {
+                _linkActivSignals.FirstMessageFailed(ServiceApiResultCode.Error);
                 throw new ServiceApiException(err);
             }
 
@@ -201,9 +202,8 @@ namespace RequestExecution
                     break;
 
                 default:
-                    // A null message also ends up here, and message.GetType() then throws
-                    // NullReferenceException.
-                    throw new NotImplementedException($"RequestType: {message.GetType()}");
+                    // A null message also ends up here and is reported as an invalid request.
+                    throw new NotImplementedException($"RequestType: {message?.GetType()}");
             }
         }
 
@@ -414,11 +414,7 @@ namespace RequestExecution
 
                 progress.Report(ProgressState.WaitingForServerRequestResponse);
 
-                var result = await MessageBox.Respond(msgInfo, MessageResponse.Success());
-
-                QuitIfRequested(certMsg);
-
-                serviceApiResult = ServiceApiResult.Success();
+                serviceApiResult = await FinalRespond(certMsg, MessageResponse.Success());
             }
             catch (ServerSideErrorException e)
             {

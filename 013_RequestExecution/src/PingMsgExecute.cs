@@ -16,11 +16,11 @@ static class PingMsgExecute
             ? new DeviceInformation(WindowsBuildInfo.Build, AppGlobals.Current.Version)
             : null;
         // Lists only stored profiles whose box lives on the same server authority the reply goes
-        // to.
+        // to; a message with no reply address lists none.
         var p = msg.ProfileInformation
             ? from x in ProfileStore.Stored()
                 where x.BoxUri != null
-                where x.BoxUri.Authority == msg.ReplyTo.Authority
+                where x.BoxUri.Authority == msg.ReplyTo?.Authority
                 where x.Type.IsStoredType()
                 select x
             : null;
