@@ -94,6 +94,23 @@ namespace SmartCardAdmin
             }
         }
 
+        /// <summary>
+        /// The names of the readers of one device, such as a virtual smart card, by its device
+        /// instance id.
+        /// </summary>
+        public static string[] ReadersOfDevice(string deviceInstanceId)
+        {
+            Check(SCardEstablishContext(SCARD_SCOPE_USER, IntPtr.Zero, IntPtr.Zero, out var context), "SCardEstablishContext");
+            try
+            {
+                return GetStrings((char[]? b, ref int n) => SCardListReadersWithDeviceInstanceIdW(context, deviceInstanceId, b, ref n), "SCardListReadersWithDeviceInstanceId");
+            }
+            finally
+            {
+                SCardReleaseContext(context);
+            }
+        }
+
         public IEnumerable<ReaderWithCard> AllWithCard() => m_states
             .Where(s => s.szReader != PnPNotification && (s.dwEventState & SCARD_STATE_PRESENT) != 0)
             .Select(s => new ReaderWithCard(s.szReader, s.rgbAtr[..(int)s.cbAtr], (s.dwEventState & SCARD_STATE_EXCLUSIVE) != 0))

@@ -23,7 +23,7 @@ namespace SmartCardAdmin
         private const uint DigitalSignaturePin = 1, NonRepudiationPin = 3;
         private const uint PinCacheAlwaysPrompt = 3;
         private const uint SCARD_E_INVALID_CHV = 0x8010002A, SCARD_W_WRONG_CHV = 0x8010006B, SCARD_W_CHV_BLOCKED = 0x8010006C;
-        private const string CP_CARD_LIST_PINS = "PIN Identifiers", CP_CARD_PIN_INFO = "PIN Information";
+        private const string CP_CARD_LIST_PINS = "PIN Identifiers", CP_CARD_PIN_INFO = "PIN Information", CP_CARD_GUID = "Card Identifier";
 
         /// <summary>
         /// The minidriver's CARD_DATA (version 7); the field order is the driver's, so no field may
@@ -231,6 +231,16 @@ namespace SmartCardAdmin
                 CanBeChanged = Which(id => (GetPinInfo(id).dwChangePermission & (1u << (int)id)) != 0),
                 CanBeUnblocked = Which(id => FindUnblocker(id) != null),
             };
+        }
+
+        /// <summary>
+        /// The card's identifier, the GUID its minidriver keeps in the card's cardid file.
+        /// </summary>
+        public Guid GetCardGuid()
+        {
+            Guid id;
+            GetProperty(CP_CARD_GUID, &id, (uint)sizeof(Guid), 0);
+            return id;
         }
 
         /// <summary>

@@ -49,6 +49,8 @@ namespace SmartCardAdmin
         [DllImport(WinSCard, CharSet = CharSet.Unicode)]
         public static extern int SCardListReadersW(IntPtr hContext, string? mszGroups, char[]? mszReaders, ref int pcchReaders);
         [DllImport(WinSCard, CharSet = CharSet.Unicode)]
+        public static extern int SCardListReadersWithDeviceInstanceIdW(IntPtr hContext, string szDeviceInstanceId, char[]? mszReaders, ref int pcchReaders);
+        [DllImport(WinSCard, CharSet = CharSet.Unicode)]
         public static extern int SCardListCardsW(IntPtr hContext, byte[] pbAtr, IntPtr rgguidInterfaces, int cguidInterfaceCount, char[]? mszCards, ref int pcchCards);
         [DllImport(WinSCard, CharSet = CharSet.Unicode)]
         public static extern int SCardGetCardTypeProviderNameW(IntPtr hContext, string szCardName, int dwProviderId, char[]? szProvider, ref int pcchProvider);
