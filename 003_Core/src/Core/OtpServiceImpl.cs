@@ -45,11 +45,11 @@ public class OtpServiceImpl : IOtpService
             .Select(p => p.Issuer);
 
         var metadata = ProfileMetadata.CreateOtpProfile(
-            profileType: token.IsHotp ? ProfileType.Hotp : ProfileType.Totp,
-            user: token.User,
+            type: token.IsHotp ? ProfileType.Hotp : ProfileType.Totp,
+            userId: token.User,
             issuer: OtpToken.UniqueIssuer(token.Issuer, existingOtpIssuers),
             otpUri: token.ToUriString(),
-            otpProtectedSecret: token.Secret.ToString()
+            otpSecret: token.Secret.ToString()
         );
         ProfileStore.Store(metadata);
 

@@ -44,7 +44,7 @@ namespace Core
         public string? OtpUri { get; set; }
         public string? OtpProtectedSecret { get; set; }
 
-        public void ClaimToken(SmartCardGuid guid, SmartCardReaderName? readerName)
+        public void ClaimToken(SmartCardGuid guid, SmartCardReaderName? readerName = null)
         {
             _smartCardGuid = guid;
             _smartCardReaderName = readerName;

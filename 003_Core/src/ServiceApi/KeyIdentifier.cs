@@ -90,9 +90,10 @@ public class KeyRepository : IReadOnlyKeyRepository
     {
         return _profileType switch
         {
-            ProfileType.NextVsc or ProfileType.Yubi => _scKeyInit,
+            // A hybrid profile's keys keep their prefix, by which Set tells card keys from software keys.
+            ProfileType.NextVsc or ProfileType.Yubi or ProfileType.Hybrid => _scKeyInit,
             ProfileType.Sw => _swKeyInit,
-            ProfileType.Vsc or ProfileType.Hybrid => _scKeyInit with { ContainerNamePrefix = string.Empty },
+            ProfileType.Vsc => _scKeyInit with { ContainerNamePrefix = string.Empty },
             _ => throw new InvalidOperationException( $"Can not initialize key for profile type: {_profileType}"),
         };
     }

@@ -172,7 +172,7 @@ namespace personalx.Settings
 
             if (string.IsNullOrEmpty(jsonString))
             {
-                Logger.Log.Info(strMessage: "Settings JSON string is empty");
+                Logger.Log.Info("Settings JSON string is empty");
                 return;
             }
 
