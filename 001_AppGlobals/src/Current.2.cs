@@ -119,9 +119,10 @@ public partial class Current
     }
 
     /// <summary>
-    /// Performs the equivalent of Application.Current.Exit on the UI thread.
+    /// Performs the equivalent of Application.Current.Exit on the UI thread. Application.Current
+    /// is read there, so before MainWindow is set the exit is dropped without touching it.
     /// </summary>
-    public static void ApplicationExit() => RunOnUiThread(Application.Current.Exit);
+    public static void ApplicationExit() => RunOnUiThread(() => Application.Current.Exit());
 
     #endregion Static API
 
