@@ -134,6 +134,38 @@ public class RequestExecutionTests
         Assert.Equal(ServiceApiResultCode.Ok, result.ResultCode);
     }
 
+    /// <summary>
+    /// The mechanism the parser reads reaches the signing step under the same name: an RSA one is
+    /// taken to the key (which does not exist here, so signing fails), an EC one is refused first.
+    /// </summary>
+    [Fact]
+    public async Task AcceptedSignRequestGoesOnToSignOnlyWithAnRsaMechanism()
+    {
+        using var relay = new Relay(TimeSpan.FromSeconds(5));
+        var (box, token) = relay.CreateBox();
+        using var rsa = System.Security.Cryptography.RSA.Create(2048);
+        var cert = new System.Security.Cryptography.X509Certificates.CertificateRequest("CN=alice", rsa, System.Security.Cryptography.HashAlgorithmName.SHA256,
+            System.Security.Cryptography.RSASignaturePadding.Pkcs1).CreateSelfSigned(DateTimeOffset.Now, DateTimeOffset.Now.AddDays(1));
+        var key = new KeyInformation(KeyIdentifier.FromString("k1"), KeyContainerName.FromString("no-such-key"),
+            CngUtilities.CertificateThumbprint.FromString(cert.Thumbprint), ProfileType.Sw, CngUtilities.KeyProviderNames.Sw);
+
+        foreach (var (mechanism, expected) in new[] { ("ES256", ErrorDetail.UnexpectedMessageParam), ("RS256", ErrorDetail.SigningFailure) })
+        {
+            relay.Put(box, Json("sign", new JObject
+            {
+                ["format"] = "jws", ["mechanism"] = mechanism,
+                ["description"] = new JArray(new JObject { ["key"] = "requester", ["data"] = "ACME" }),
+                ["tbs"] = new JArray(new JObject { ["key"] = "contract", ["data"] = "I agree" }),
+            }));
+            var signals = new Signals();
+            await new MessagePump(signals).Run(Link("box", box, token));
+            var result = await signals.SignRequest!.Accept(new CertificateInformationModel(key, cert));
+
+            Assert.Equal((int)expected, Code(NextReply(relay)).Item1);
+            Assert.Equal(expected, result.ErrorDetail);
+        }
+    }
+
     [Fact]
     public async Task LinksReportWhetherTheirFirstMessageCame()
     {
