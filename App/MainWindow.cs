@@ -311,9 +311,8 @@ public sealed class MainWindow : Window, ILinkActivSignals
 
     private static TextBlock NewText(SigningText text) => new() { Text = $"{text.Description}: {text.Text}", TextWrapping = TextWrapping.Wrap };
 
-    private ContentDialog NewDialog(string titleKey, object content, string primaryKey) => new()
+    private static ContentDialog NewDialog(string titleKey, object content, string primaryKey) => new AppGlobals.Dialogs.ModalDialog
     {
-        XamlRoot = Content.XamlRoot,
         Title = Strings.Localized(titleKey),
         Content = content,
         PrimaryButtonText = Strings.Localized(primaryKey),
