@@ -22,8 +22,6 @@ public class OtpTests
         IKeyProvider IOtpSecret.ProtectedKey(string pin) => new InMemoryKey(key);
     }
 
-    private static string Code(IOtpPasscode passcode) => passcode.Code;
-
     [Fact]
     public void HotpTokenGivesRfc4226CodesAsItsStoredCounterAdvances()
     {
@@ -38,7 +36,7 @@ public class OtpTests
         for (int i = 0; i < 10; i++)
         {
             var opened = OtpToken.Open(stored, key);
-            codes.Add(Code(opened.Passcode("135792")));
+            codes.Add(opened.Passcode("135792").Code);
             stored = opened.Next().ToUriString();
         }
         Assert.Equal(["755224", "287082", "359152", "969429", "338314", "254676", "287922", "162583", "399871", "520489"], codes);
