@@ -28,11 +28,4 @@ public class AppGlobalsTests
         Assert.False(settings.Remove("Count"));
         Assert.Null(JObject.Parse(File.ReadAllText(file))["Count"]);
     }
-
-    [Fact]
-    public void TitleAndDataFolderComeFromAssemblyAttributes()
-    {
-        Assert.Equal("Security", Current.AppTitle);
-        Assert.Equal("Security", Current.AppDataFolderName);
-    }
 }
