@@ -14,7 +14,7 @@ internal static class CardEncMsgExecute
 {
     /// <summary>
     /// Maps one encoding-script step (start, continue, end) for a session to a response; every
-    /// exception, including an unknown command, becomes a CardEncodingFailed error instead of
+    /// exception, including an unknown command, becomes a PencodeScriptError response instead of
     /// propagating.
     /// </summary>
     public static async Task<MessageResponse> Execute(string sessionScriptId, CardEncMessage message)
@@ -32,7 +32,7 @@ internal static class CardEncMsgExecute
                     return CardEncResponse.Create(sessionScriptId);
                 default:
                     // An unrecognised command lands in the catch below and is reported as
-                    // CardEncodingFailed.
+                    // PencodeScriptError.
                     throw new NotImplementedException();
             }
         }
