@@ -45,6 +45,13 @@ public class RequestExecutionTests
 
     private static string Json(string command, JObject parameters) => new JObject { ["command"] = command, ["params"] = parameters }.ToString();
 
+    private static string SignJson(string mechanism) => Json("sign", new JObject
+    {
+        ["format"] = "jws", ["mechanism"] = mechanism,
+        ["description"] = new JArray(new JObject { ["key"] = "requester", ["data"] = "ACME" }),
+        ["tbs"] = new JArray(new JObject { ["key"] = "contract", ["data"] = "I agree" }),
+    });
+
     private static Uri Link(string kind, Uri address, string? token = null)
         => new($"security://{kind}?url={Uri.EscapeDataString(address.ToString())}" + (token == null ? "" : "&token=" + token));
 
@@ -118,12 +125,7 @@ public class RequestExecutionTests
     {
         using var relay = new Relay(TimeSpan.FromSeconds(5));
         var (box, token) = relay.CreateBox();
-        relay.Put(box, Json("sign", new JObject
-        {
-            ["format"] = "jws", ["mechanism"] = "RS256",
-            ["description"] = new JArray(new JObject { ["key"] = "requester", ["data"] = "ACME" }),
-            ["tbs"] = new JArray(new JObject { ["key"] = "contract", ["data"] = "I agree" }),
-        }));
+        relay.Put(box, SignJson("RS256"));
         var signals = new Signals();
 
         await new MessagePump(signals).Run(Link("box", box, token));
@@ -151,12 +153,7 @@ public class RequestExecutionTests
 
         foreach (var (mechanism, expected) in new[] { ("ES256", ErrorDetail.UnexpectedMessageParam), ("RS256", ErrorDetail.SigningFailure) })
         {
-            relay.Put(box, Json("sign", new JObject
-            {
-                ["format"] = "jws", ["mechanism"] = mechanism,
-                ["description"] = new JArray(new JObject { ["key"] = "requester", ["data"] = "ACME" }),
-                ["tbs"] = new JArray(new JObject { ["key"] = "contract", ["data"] = "I agree" }),
-            }));
+            relay.Put(box, SignJson(mechanism));
             var signals = new Signals();
             await new MessagePump(signals).Run(Link("box", box, token));
             var result = await signals.SignRequest!.Accept(new CertificateInformationModel(key, cert));
