@@ -100,7 +100,7 @@ public class RequestExecutionTests
     }
 
     [Fact]
-    public async Task DeleteRemovesAStoredProfileAndAnswersAnUnknownOneAsRestricted()
+    public async Task DeleteRemovesAStoredProfileAndAnswersAnUnknownOneWithTokenNotFound()
     {
         using var relay = new Relay(TimeSpan.FromSeconds(5));
         var (box, token) = relay.CreateBox();
