@@ -346,9 +346,9 @@ namespace SmartCardAdmin
                     m_impl->pfnCardDeleteContext(m_impl);
                 }
                 NativeMemory.Free(m_impl);
+                m_marshal.Dispose();
             }
             m_impl = null;
-            m_marshal.Dispose();
             if (m_module != IntPtr.Zero)
             {
                 NativeLibrary.Free(m_module);
