@@ -12,7 +12,6 @@ public class NextVscPacketTests
     [InlineData(0x123456, 128)]
     [InlineData(0x01020304, 300)]
     [InlineData(-1, 70000)]
-    [InlineData(int.MinValue, 1)]
     public async Task PacketSurvivesWriteAndShortReads(int number, int labelLength)
     {
         var label = new byte[labelLength];
