@@ -65,9 +65,9 @@ public class RequestExecutionTests
 
     /// <summary>
     /// A software profile stored with its box; a profile's box is where the launch link without a
-    /// token finds its token.
+    /// token finds its token. An OTP profile has neither.
     /// </summary>
-    private static ProfileMetadata StoreProfile(Uri box, string token)
+    private static ProfileMetadata StoreProfile(Uri? box, string? token)
     {
         var id = Guid.NewGuid().ToString();
         var prov = (NewProfileProvMessage)Message.Parse(Json("prov", new JObject
@@ -85,12 +85,13 @@ public class RequestExecutionTests
     {
         using var relay = new Relay(TimeSpan.FromSeconds(5));
         var (box, token) = relay.CreateBox();
+        StoreProfile(null, null);
         var here = StoreProfile(box, token);
         StoreProfile(new Uri("https://elsewhere.example/box/1"), "t");
         relay.Put(box, Json("ping", new JObject { ["profileinformation"] = true }));
         var signals = new Signals();
 
-        // No token in the link: the stored profile with that box gives it.
+        // No token in the link: the stored profile with that box gives it; one without a box is passed over.
         await new MessagePump(signals).Run(Link("box", box));
 
         var profiles = (JArray)NextReply(relay)["payload"]!["profiles"]!;

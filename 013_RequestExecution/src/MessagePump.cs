@@ -21,8 +21,8 @@ namespace RequestExecution
         private static bool TryGetTokenFromProfiles(Uri boxUri, out string token)
         {
             // The first stored profile with a non-empty token for the same box address wins.
-            // Addresses are compared by their string form.
-            var matches = ProfileStore.Stored().Where(x => x.BoxUri.ToString() == boxUri.ToString()).Where(x => !string.IsNullOrEmpty(x.Token));
+            // Addresses are compared by their string form; profiles without a box never match.
+            var matches = ProfileStore.Stored().Where(x => x.BoxUri?.ToString() == boxUri.ToString()).Where(x => !string.IsNullOrEmpty(x.Token));
             if (matches.Any())
             {
                 token = matches.First().Token;

@@ -144,8 +144,10 @@ public static class Xmldsig
         content.Add(new XElement(visible, toBeSigned.GetDataAsString()));
         // nameof turns the parameter names into element names, so renaming fqdn or nonce changes
         // the signed XML.
-        content.Add(new XElement(nameof(fqdn), fqdn));
-        // The nonce element is left out when the nonce is null or empty; fqdn is always written.
+        // fqdn is always written, an absent one as empty text so that it serializes as
+        // <fqdn></fqdn>, the form a verifier canonicalises it to before digesting.
+        content.Add(new XElement(nameof(fqdn), fqdn ?? string.Empty));
+        // The nonce element is left out when the nonce is null or empty.
         if (!string.IsNullOrEmpty(nonce))
         {
             content.Add(new XElement(nameof(nonce), nonce));
