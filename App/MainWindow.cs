@@ -61,7 +61,7 @@ public sealed class MainWindow : Window, ILinkActivSignals
         foreach (var profile in _service.Profiles())
         {
             var row = new StackPanel { Spacing = 4 };
-            row.Children.Add(new TextBlock { Text = $"{profile.DisplayName} - {profile.UserId} ({profile.Type}) {profile.CardDisplayGuid}" });
+            row.Children.Add(new TextBlock { Text = $"{profile.DisplayName} - {profile.UserId} ({profile.Type}) {profile.Issuer} {profile.CardDisplayGuid}" });
             var buttons = new StackPanel { Orientation = Microsoft.UI.Xaml.Controls.Orientation.Horizontal, Spacing = 8 };
             var operations = profile.GetAvailableOperations();
             if (profile.Type.IsOtpType())
@@ -228,46 +228,41 @@ public sealed class MainWindow : Window, ILinkActivSignals
         var dialog = NewDialog(request.IsAuth ? "Authenticate" : "Sign", panel, "Accept");
         dialog.IsPrimaryButtonEnabled = certificates.Count > 0;
         var accepted = await dialog.ShowAsync() == ContentDialogResult.Primary && list.SelectedIndex >= 0;
-        var result = accepted ? await request.Accept(certificates[list.SelectedIndex]) : await request.Reject();
+        ServiceApiResult result;
+        try
+        {
+            result = accepted ? await request.Accept(certificates[list.SelectedIndex]) : await request.Reject();
+        }
+        catch (Exception e) when (e is UserCancelException or TokenNotPresentException)
+        {
+            // Signing lets these two through: the request is answered as the reject button does.
+            await request.Reject();
+            SetStatus(Strings.Localized(e is UserCancelException ? "Cancelled" : "Token_Not_Present"));
+            return;
+        }
         ShowResult(request.IsAuth ? "Authenticate" : "Sign", result);
     }
 
     /// <summary>
-    /// Shows the request and its progress while it runs; the dialog stays open until it is done.
+    /// Shows the request; once the user activates it, the dialog closes, so that the dialogs the
+    /// request opens itself (PIN prompts, confirmations) can show, and its progress goes to the
+    /// status line.
     /// </summary>
     private async Task ShowProfileRequest(ProfileRequest req)
     {
-        var progress = new TextBlock { TextWrapping = TextWrapping.Wrap };
-        var panel = new StackPanel { Spacing = 8 };
-        panel.Children.Add(new TextBlock { Text = $"{req.Profile.DisplayName} - {req.Profile.UserId} ({req.Profile.Type})", TextWrapping = TextWrapping.Wrap });
-        panel.Children.Add(progress);
-
-        var dialog = NewDialog(req.Title, panel, "Activate");
+        var profile = new TextBlock { Text = $"{req.Profile.DisplayName} - {req.Profile.UserId} ({req.Profile.Type})", TextWrapping = TextWrapping.Wrap };
+        var dialog = NewDialog(req.Title, profile, "Activate");
         dialog.IsPrimaryButtonEnabled = !req.DisableActivateButton;
-        ServiceApiResult? result = null;
-        dialog.PrimaryButtonClick += async (d, args) =>
-        {
-            var deferral = args.GetDeferral();
-            d.IsPrimaryButtonEnabled = false;
-            d.CloseButtonText = null;
-            try
-            {
-                result = await req.Accept(new Progress<ProgressState>(state => progress.Text = state.ToString()));
-            }
-            finally
-            {
-                deferral.Complete();
-            }
-        };
         if (await dialog.ShowAsync() != ContentDialogResult.Primary)
         {
             await req.Reject();
             SetStatus(Strings.Localized("Rejected"));
             return;
         }
-        ShowResult(req.Title, result!);
+        var result = await req.Accept(new Progress<ProgressState>(state => SetStatus(state.ToString())));
+        ShowResult(req.Title, result);
         ShowProfiles();
-        if (req.CloseApplicationOnSuccess && result!.ResultCode == ServiceApiResultCode.Ok)
+        if (req.CloseApplicationOnSuccess && result.ResultCode == ServiceApiResultCode.Ok)
             AppGlobals.Current.ApplicationExit();
     }
 

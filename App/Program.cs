@@ -41,8 +41,9 @@ public static class Program
     };
 
     /// <summary>
-    /// The first argument that is an absolute URI, or null when the program starts without a link.
+    /// The first argument that is an absolute URI other than a file path (a launch's command line
+    /// begins with the program's own path), or null when the program starts without a link.
     /// </summary>
     public static Uri? LaunchLink(IEnumerable<string> args) =>
-        args.Select(a => Uri.TryCreate(a.Trim('"'), UriKind.Absolute, out var uri) ? uri : null).FirstOrDefault(u => u != null);
+        args.Select(a => Uri.TryCreate(a.Trim('"'), UriKind.Absolute, out var uri) ? uri : null).FirstOrDefault(u => u is { IsFile: false });
 }

@@ -228,7 +228,8 @@ public class RequestExecutionTests
         var signals = new Signals();
 
         await new MessagePump(signals).Run(Link("box", box));
-        var result = await signals.ProfileRequest!.Accept(new Progress<ProgressState>());
+        Assert.Equal("Profile_Request_Title_Renew_Keys", signals.ProfileRequest!.Title);
+        var result = await signals.ProfileRequest.Accept(new Progress<ProgressState>());
 
         var answer = (string)NextReply(relay)["payload"]!;
         Assert.Equal("{\"keys\":[]}", JWT.Decode(answer, idmKey, JwsAlgorithm.HS256));

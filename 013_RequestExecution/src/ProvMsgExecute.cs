@@ -25,6 +25,7 @@ internal static class ProvMsgExecute
         var provisioning = Provisioning.NewProfileProvisioning(msg);
         return new ProfileRequest(provisioning.ProfileInfo, accept)
         {
+            Title = "Profile_Request_Title_New_Profile",
             DisableActivateButton = msg.DesktopEx.DisableActivateButton,
             CloseApplicationOnSuccess = provisioning.CloseApplicationOnSuccess,
         };
@@ -37,7 +38,10 @@ internal static class ProvMsgExecute
             throw new ServiceApiException(ErrorDetail.TokenNotFound);
         }
 
-        return new ProfileRequest(profile!, accept);
+        return new ProfileRequest(profile!, accept)
+        {
+            Title = "Profile_Request_Title_Renew_Keys",
+        };
     }
 
     /// <summary>
