@@ -239,6 +239,22 @@ public class RequestExecutionTests
     }
 
     [Fact]
+    public async Task RenewalWhoseAnswerTheRelayCannotTakeEndsWithThatError()
+    {
+        var relay = new Relay(TimeSpan.FromSeconds(5));
+        var (box, token) = relay.CreateBox();
+        var profile = StoreProfile(box, token);
+        relay.Put(box, Json("gkey", new JObject { ["profileid"] = profile.ProfileId.ToString(), ["idmkey"] = Base64Url.Encode(new byte[32]) }));
+        var signals = new Signals();
+        await new MessagePump(signals).Run(Link("box", box));
+
+        relay.Dispose();
+        var result = await signals.ProfileRequest!.Accept(new Progress<ProgressState>());
+
+        Assert.Equal((ServiceApiResultCode.Error, ErrorDetail.HermodNotAvailable), (result.ResultCode, result.ErrorDetail));
+    }
+
+    [Fact]
     public void EngineBitnessFollowsTheMachineTypeOfTheCardDll()
     {
         string Dll(string runtime) => Path.Combine(AppContext.BaseDirectory, "runtimes", runtime, "native", "Microsoft.WindowsAppRuntime.Bootstrap.dll");
