@@ -57,6 +57,9 @@ public class NextVscPacketTests
         var parsed = Tlv.Parse(encoded).Single();
         Assert.Equal(0x5F27, parsed.Tag);
         Assert.Equal(200, parsed.Value.Length);
+        Assert.Equal(encoded, parsed.Encode());
+        var packet = new Packet { code = Packet.Code.CREATE_TPM_VSC, values = { new Data(Data.Code.RESULT_CODE, 7) } }.ToArray();
+        Assert.Equal(packet, Tlv.Parse(packet).Single().Encode());
 
         Assert.Equal(new byte[] { 1, 2, 3, 4 }, Tlv.SaveInt(0x01020304));
         Assert.Equal(new byte[] { 0xFF, 0xFF, 0xFF, 0xFF }, Tlv.SaveInt(-1));

@@ -109,7 +109,9 @@ namespace NextVscPacket
             {
                 code = this.code,
                 values = this.values.ConvertAll(a => a.DeepClone()),
-                timeout = this.timeout
+                timeout = this.timeout,
+                processId = this.processId,
+                processName = this.processName
             };
         }
 

@@ -66,7 +66,7 @@ namespace NextVscPacket.BerTlv
             {
                 if (Data != null)
                 {
-                    result.AddRange(Data);
+                    result.AddRange(Value);
                 }
             }
 
