@@ -172,7 +172,8 @@ namespace NextVscPdaConnector
             SendPacket(request);
             // The timeout cancels only the read; the write above runs synchronously before it
             // starts.
-            var packet = await Packet.Read(_stream, new CancellationTokenSource(timeout).Token);
+            using var cancel = new CancellationTokenSource(timeout);
+            var packet = await Packet.Read(_stream, cancel.Token);
             HandleErrors(packet, request.code);
             return packet;
         }
