@@ -39,10 +39,13 @@ public partial class Current
 
         public new bool Remove(string key)
         {
-            var success = base.Remove(key);
-            if (success)
-                Store();
-            return success;
+            lock (_accessLock)
+            {
+                var success = base.Remove(key);
+                if (success)
+                    Store();
+                return success;
+            }
         }
 
         /// <summary>
