@@ -1,3 +1,4 @@
+using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using Dskpp;
@@ -134,13 +135,21 @@ public class DskppActivationTests(DskppServerFixture fixture) : IClassFixture<Ds
         Assert.Equal(("alice@example.com", "ACME"), (token.User, token.Issuer));
         var parameters = new OtpUriParser(token.ToUriString()).ParseParameters();
         Assert.Equal((OtpType.Hotp, OtpHashMode.Sha256, 8, 5), (parameters.Type, parameters.Algorithm, parameters.Digits, parameters.Counter));
-        // Sealing is deterministic, so the same key under the same PIN gives the same string.
-        var expected = ProtectedSecret.Protect(new Cleartext(fixture.Server.ProvisionedSecret!), "135792");
-        Assert.Equal(expected.ToString(), token.Secret.ToString());
+        // Each seal has a salt of its own, so the same key under the same PIN gives another string.
+        var again = ProtectedSecret.Protect(new Cleartext(fixture.Server.ProvisionedSecret!), "135792");
+        Assert.NotEqual(again.ToString(), token.Secret.ToString());
 
         IOtpPinVerifier verifier = new OtpPinVerifier(new ProtectedSecret(token.Secret.ToString()!));
         Assert.True(verifier.VerifyPin("135792"));
         Assert.False(verifier.VerifyPin("135793"));
+        // A secret sealed before seals had salts still opens under its PIN.
+        IOtpPinVerifier unsalted = new OtpPinVerifier(new ProtectedSecret("uEYXA0JubNORVUvCiqUo0o3jSn8uAcQQ6ZdCcwFd9tY=|NmNlw1VQh8td1LB/HT0kP6Nnin69feP8XFISkoUrVUQ="));
+        Assert.True(unsalted.VerifyPin("135792"));
+        Assert.False(unsalted.VerifyPin("135793"));
+
+        // DSKPP-PRF-SHA256 numbers its blocks from 1 (RFC 6063).
+        byte[] k = [1, 2, 3], s = [4, 5];
+        Assert.Equal([.. HMACSHA256.HashData(k, (byte[])[0, 0, 0, 1, .. s]), .. HMACSHA256.HashData(k, (byte[])[0, 0, 0, 2, .. s])[..8]], DskppCipher.DSKPP_PRF_SHA256(k, s, 40));
     }
 
     [Fact]

@@ -4,8 +4,7 @@
 // for the hello, then it checks the client's authentication MAC with the activation code and PIN it
 // was set up with, recovers the client nonce, derives the token secret both sides share and
 // returns a PSKC (RFC 6030) key container with the final MAC. Where 009's client departs from
-// RFC 6063 (PRF blocks counted from 0, the final MAC over a hash of the three messages) this
-// server follows the client.
+// RFC 6063 (the final MAC over a hash of the three messages) this server follows the client.
 using System.Buffers.Binary;
 using System.Collections.Concurrent;
 using System.Net;
@@ -191,7 +190,7 @@ public sealed class ProvisioningServer : IDisposable
 
     private static byte[] Ascii(string s) => Encoding.ASCII.GetBytes(s);
 
-    /// <summary>DSKPP-PRF-SHA256: HMAC-SHA256 blocks over a 4-byte big-endian block index and s.</summary>
+    /// <summary>DSKPP-PRF-SHA256: HMAC-SHA256 blocks over a 4-byte big-endian block number, from 1, and s.</summary>
     private static byte[] PrfSha256(byte[] key, byte[] s, int length)
     {
         using var hmac = new HMACSHA256(key);
@@ -199,7 +198,7 @@ public sealed class ProvisioningServer : IDisposable
         for (int i = 0; i * 32 < length; i++)
         {
             var index = new byte[4];
-            BinaryPrimitives.WriteInt32BigEndian(index, i);
+            BinaryPrimitives.WriteInt32BigEndian(index, i + 1);
             hmac.ComputeHash([.. index, .. s]).AsSpan(0, Math.Min(32, length - i * 32)).CopyTo(output.AsSpan(i * 32));
         }
         return output;

@@ -113,8 +113,8 @@ namespace Dskpp
             for (int i = 0; i < N; ++i)
             {
                 // GetBytes is little-endian on the platforms .NET 8 targets, so the reversal makes
-                // the counter big-endian. The counter starts at zero.
-                var digest = prfProvider.ComputeHash(BitConverter.GetBytes(i).Reverse().Concat(s).ToArray());
+                // the counter big-endian. The counter starts at one.
+                var digest = prfProvider.ComputeHash(BitConverter.GetBytes(i + 1).Reverse().Concat(s).ToArray());
                 derived.Write(digest, 0, (i + 1 == N) ? l : digest.Length);
             }
 
