@@ -630,9 +630,10 @@ namespace MiniDriver
 		/// <exception cref="PCSC.Exceptions.PCSCException"/>
 		public byte[] CardTransmit(byte[] sendData)
 		{
-			// Responses are received into a fixed 255-byte buffer and trimmed to the length
+			// Responses are received into a fixed 258-byte buffer, room for a maximal short
+			// response (256 data bytes and the two status bytes), and trimmed to the length
 			// actually received.
-			byte[] receiveBuffer = new byte[255];
+			byte[] receiveBuffer = new byte[258];
 			var receiveLength = cardReader.Transmit(sendData, receiveBuffer);
 			return receiveBuffer.Take(receiveLength).ToArray();
 		}
