@@ -79,8 +79,14 @@ namespace Helpers
         {
             byte[] rawData = new byte[ByteConverters.StructByteLength(data.GetType())];
             GCHandle handle = GCHandle.Alloc(rawData, GCHandleType.Pinned);
-            Marshal.StructureToPtr(data, handle.AddrOfPinnedObject(), true);
-            handle.Free();
+            try
+            {
+                Marshal.StructureToPtr(data, handle.AddrOfPinnedObject(), true);
+            }
+            finally
+            {
+                handle.Free();
+            }
 
             return rawData;
         }
