@@ -662,6 +662,7 @@ namespace MiniDriver
 
 			byte[] data = new byte[cbNamesLen];
 			Marshal.Copy(mszNames, data, 0, (int)cbNamesLen);
+			Marshal.FreeHGlobal(mszNames);
 
 			// The data is a list of NUL-terminated ASCII names followed by an extra NUL. The range
 			// stops before the last byte so that final terminator yields no empty name. Example:
@@ -703,6 +704,7 @@ namespace MiniDriver
 
 			byte[] data = new byte[cbData];
 			Marshal.Copy(pbData, data, 0, (int)cbData);
+			Marshal.FreeHGlobal(pbData);
 
 			return data;
 		}
@@ -797,6 +799,7 @@ namespace MiniDriver
 
 			byte[] data = new byte[challengeDataLength];
 			Marshal.Copy(challengeData, data, 0, (int)challengeDataLength);
+			Marshal.FreeHGlobal(challengeData);
 
 			return data;
 		}
@@ -1024,6 +1027,7 @@ namespace MiniDriver
 				if (pcbOutput > 0)
 				{
 					Marshal.Copy(pbOutput, output, 0, (int)pcbOutput);
+					Marshal.FreeHGlobal(pbOutput);
 				}
 
 				return new SharedKeyHandle {keyHandle = hKey, output = output };
@@ -1255,10 +1259,12 @@ namespace MiniDriver
 			if (containerInfo.cbSigPublicKey != 0)
 			{
 				Marshal.Copy(containerInfo.pbSigPublicKey, returnInfo.sigPublicKey, 0, (int)containerInfo.cbSigPublicKey);
+				Marshal.FreeHGlobal(containerInfo.pbSigPublicKey);
 			}
 			if (containerInfo.cbKeyExPublicKey != 0)
 			{
 				Marshal.Copy(containerInfo.pbKeyExPublicKey, returnInfo.keyExPublicKey, 0, (int)containerInfo.cbKeyExPublicKey);
+				Marshal.FreeHGlobal(containerInfo.pbKeyExPublicKey);
 			}
 
 			return returnInfo;
