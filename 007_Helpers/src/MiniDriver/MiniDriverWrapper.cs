@@ -1043,22 +1043,24 @@ namespace MiniDriver
 			// The driver is told the buffer holds 64 bytes. Only the first dataLen bytes are
 			// returned.
 			var length = 64;
-			var data = PinValue(new byte[length]);
-			var status = cardData.pfnCardGetKeyProperty(
-				cardData,
-				keyHandle,
-				poperty,
-				data.Ptr,
-				(uint)length,
-				out var dataLen,
-				0);
-
-			if (status != (uint)CardError.Success)
+			using (var data = PinValue(new byte[length]))
 			{
-				throw new Exception("Failed CardGetSharedKeyHandle: " + GetErrorString(status));
-			}
+				var status = cardData.pfnCardGetKeyProperty(
+					cardData,
+					keyHandle,
+					poperty,
+					data.Ptr,
+					(uint)length,
+					out var dataLen,
+					0);
 
-			return data.Value.Take((int)dataLen).ToArray();
+				if (status != (uint)CardError.Success)
+				{
+					throw new Exception("Failed CardGetSharedKeyHandle: " + GetErrorString(status));
+				}
+
+				return data.Value.Take((int)dataLen).ToArray();
+			}
 		}
 
 		/// <summary>
