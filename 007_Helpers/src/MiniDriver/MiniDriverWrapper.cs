@@ -381,52 +381,66 @@ namespace MiniDriver
 				CheckMinidriverLibrary(mdPath);
 			}
 			minidriverDll = new NativeLibrary(mdPath);
-			var cardAcquireContext = GetDelegate<CardAcquireContextFunc>("CardAcquireContext");
-			// These callbacks are handed to the driver, which allocates its output buffers through
-			// pfnCspAlloc. Because that is Marshal.AllocHGlobal, buffers it returns must be
-			// released with Marshal.FreeHGlobal, as MDEncryptData does. Keeping the delegates in
-			// the cardData field keeps them alive for as long as this wrapper is.
-			cardData = new CARD_DATA
+			try
 			{
-				dwVersion = CARD_DATA_VERSION_SEVEN,
-				pfnCspAlloc = Marshal.AllocHGlobal,
-				pfnCspReAlloc = Marshal.ReAllocHGlobal,
-				pfnCspFree = Marshal.FreeHGlobal,
-				pfnCspPadData = PadDataDummy,
-				pfnCspUnpadData = UnpadDataDummy
-			};
+				var cardAcquireContext = GetDelegate<CardAcquireContextFunc>("CardAcquireContext");
+				// These callbacks are handed to the driver, which allocates its output buffers through
+				// pfnCspAlloc. Because that is Marshal.AllocHGlobal, buffers it returns must be
+				// released with Marshal.FreeHGlobal, as MDEncryptData does. Keeping the delegates in
+				// the cardData field keeps them alive for as long as this wrapper is.
+				cardData = new CARD_DATA
+				{
+					dwVersion = CARD_DATA_VERSION_SEVEN,
+					pfnCspAlloc = Marshal.AllocHGlobal,
+					pfnCspReAlloc = Marshal.ReAllocHGlobal,
+					pfnCspFree = Marshal.FreeHGlobal,
+					pfnCspPadData = PadDataDummy,
+					pfnCspUnpadData = UnpadDataDummy
+				};
 
-			var flags = 0;
+				var flags = 0;
 
-			if (!string.IsNullOrEmpty(readerName))
-			{
-				context = new SCardContext();
-				context.Establish(SCardScope.System);
-				cardReader = context.ConnectReader(readerName, SCardShareMode.Shared, SCardProtocol.Any);
-				var atr = cardReader.GetStatus().GetAtr();
-				// The ATR stays pinned in a field because the driver holds pbAtr as a raw pointer
-				// for the life of the context. It is unpinned only in Dispose.
-				pinnedAtr = PinValue(atr);
-				cardData.hSCardCtx = context.Handle;
-				cardData.hScard = cardReader.CardHandle.Handle;
-				cardData.cbAtr = (uint)pinnedAtr.Value.Length;
-				cardData.pbAtr = pinnedAtr.Ptr;
-				cardData.pwszCardName = readerName;
+				if (!string.IsNullOrEmpty(readerName))
+				{
+					context = new SCardContext();
+					context.Establish(SCardScope.System);
+					cardReader = context.ConnectReader(readerName, SCardShareMode.Shared, SCardProtocol.Any);
+					var atr = cardReader.GetStatus().GetAtr();
+					// The ATR stays pinned in a field because the driver holds pbAtr as a raw pointer
+					// for the life of the context. It is unpinned in Dispose, or below when no
+					// context is acquired.
+					pinnedAtr = PinValue(atr);
+					cardData.hSCardCtx = context.Handle;
+					cardData.hScard = cardReader.CardHandle.Handle;
+					cardData.cbAtr = (uint)pinnedAtr.Value.Length;
+					cardData.pbAtr = pinnedAtr.Ptr;
+					cardData.pwszCardName = readerName;
+				}
+				else
+				{
+					// With no reader, the context is acquired without a card, and no card or PC/SC
+					// handles are set in cardData.
+					flags = CARD_SECURE_KEY_INJECTION_NO_CARD_MODE;
+				}
+
+				// The driver fills the function slots of cardData in place. Every pfnCard* delegate
+				// used afterwards stays null until this call succeeds.
+				var status = cardAcquireContext(ref cardData, flags);
+
+				if (status != (uint)CardError.Success)
+				{
+					throw new Exception("Failed CardAcquireContext: " + GetErrorString(status));
+				}
 			}
-			else
+			catch
 			{
-				// With no reader, the context is acquired without a card, and no card or PC/SC
-				// handles are set in cardData.
-				flags = CARD_SECURE_KEY_INJECTION_NO_CARD_MODE;
-			}
-
-			// The driver fills the function slots of cardData in place. Every pfnCard* delegate
-			// used afterwards stays null until this call succeeds.
-			var status = cardAcquireContext(ref cardData, flags);
-
-			if (status != (uint)CardError.Success)
-			{
-				throw new Exception("Failed CardAcquireContext: " + GetErrorString(status));
+				// Whatever this constructor set up before it failed is released here, in
+				// Dispose's order; no card context was acquired, so none is deleted.
+				pinnedAtr?.Dispose();
+				cardReader?.Dispose();
+				context?.Dispose();
+				minidriverDll.Dispose();
+				throw;
 			}
 		}
 
@@ -468,7 +482,7 @@ namespace MiniDriver
 
 		/// <summary>
 		/// The finalizer passes false, which releases nothing. Native resources are freed only
-		/// through Dispose.
+		/// through Dispose, or by the constructor when it fails.
 		/// </summary>
 		~MiniDriverWrapper() {
 			Dispose(false);
