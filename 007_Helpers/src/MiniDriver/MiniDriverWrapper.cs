@@ -519,14 +519,17 @@ namespace MiniDriver
 		public static byte[] GetATR(string readerName)
 		{
 			// Uses its own short-lived PC/SC context and connection, independent of any wrapper
-			// instance.
-			SCardContext momAny = new SCardContext();
-			momAny.Establish(SCardScope.System);
-			ICardReader cardReader = momAny.ConnectReader(readerName, SCardShareMode.Shared, SCardProtocol.Any);
-			var ATR = cardReader.GetStatus().GetAtr();
-			cardReader.Dispose();
-			momAny.Dispose();
-			return ATR;
+			// instance. The using blocks release both even when connecting or reading the status
+			// throws.
+			using (SCardContext momAny = new SCardContext())
+			{
+				momAny.Establish(SCardScope.System);
+				using (ICardReader cardReader = momAny.ConnectReader(readerName, SCardShareMode.Shared, SCardProtocol.Any))
+				{
+					var ATR = cardReader.GetStatus().GetAtr();
+					return ATR;
+				}
+			}
 		}
 
 		/// <summary>
