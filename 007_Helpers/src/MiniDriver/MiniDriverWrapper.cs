@@ -381,52 +381,66 @@ namespace MiniDriver
 				CheckMinidriverLibrary(mdPath);
 			}
 			minidriverDll = new NativeLibrary(mdPath);
-			var cardAcquireContext = GetDelegate<CardAcquireContextFunc>("CardAcquireContext");
-			// These callbacks are handed to the driver, which allocates its output buffers through
-			// pfnCspAlloc. Because that is Marshal.AllocHGlobal, buffers it returns must be
-			// released with Marshal.FreeHGlobal, as MDEncryptData does. Keeping the delegates in
-			// the cardData field keeps them alive for as long as this wrapper is.
-			cardData = new CARD_DATA
+			try
 			{
-				dwVersion = CARD_DATA_VERSION_SEVEN,
-				pfnCspAlloc = Marshal.AllocHGlobal,
-				pfnCspReAlloc = Marshal.ReAllocHGlobal,
-				pfnCspFree = Marshal.FreeHGlobal,
-				pfnCspPadData = PadDataDummy,
-				pfnCspUnpadData = UnpadDataDummy
-			};
+				var cardAcquireContext = GetDelegate<CardAcquireContextFunc>("CardAcquireContext");
+				// These callbacks are handed to the driver, which allocates its output buffers through
+				// pfnCspAlloc. Because that is Marshal.AllocHGlobal, buffers it returns must be
+				// released with Marshal.FreeHGlobal, as MDEncryptData does. Keeping the delegates in
+				// the cardData field keeps them alive for as long as this wrapper is.
+				cardData = new CARD_DATA
+				{
+					dwVersion = CARD_DATA_VERSION_SEVEN,
+					pfnCspAlloc = Marshal.AllocHGlobal,
+					pfnCspReAlloc = Marshal.ReAllocHGlobal,
+					pfnCspFree = Marshal.FreeHGlobal,
+					pfnCspPadData = PadDataDummy,
+					pfnCspUnpadData = UnpadDataDummy
+				};
 
-			var flags = 0;
+				var flags = 0;
 
-			if (!string.IsNullOrEmpty(readerName))
-			{
-				context = new SCardContext();
-				context.Establish(SCardScope.System);
-				cardReader = context.ConnectReader(readerName, SCardShareMode.Shared, SCardProtocol.Any);
-				var atr = cardReader.GetStatus().GetAtr();
-				// The ATR stays pinned in a field because the driver holds pbAtr as a raw pointer
-				// for the life of the context. It is unpinned only in Dispose.
-				pinnedAtr = PinValue(atr);
-				cardData.hSCardCtx = context.Handle;
-				cardData.hScard = cardReader.CardHandle.Handle;
-				cardData.cbAtr = (uint)pinnedAtr.Value.Length;
-				cardData.pbAtr = pinnedAtr.Ptr;
-				cardData.pwszCardName = readerName;
+				if (!string.IsNullOrEmpty(readerName))
+				{
+					context = new SCardContext();
+					context.Establish(SCardScope.System);
+					cardReader = context.ConnectReader(readerName, SCardShareMode.Shared, SCardProtocol.Any);
+					var atr = cardReader.GetStatus().GetAtr();
+					// The ATR stays pinned in a field because the driver holds pbAtr as a raw pointer
+					// for the life of the context. It is unpinned in Dispose, or below when no
+					// context is acquired.
+					pinnedAtr = PinValue(atr);
+					cardData.hSCardCtx = context.Handle;
+					cardData.hScard = cardReader.CardHandle.Handle;
+					cardData.cbAtr = (uint)pinnedAtr.Value.Length;
+					cardData.pbAtr = pinnedAtr.Ptr;
+					cardData.pwszCardName = readerName;
+				}
+				else
+				{
+					// With no reader, the context is acquired without a card, and no card or PC/SC
+					// handles are set in cardData.
+					flags = CARD_SECURE_KEY_INJECTION_NO_CARD_MODE;
+				}
+
+				// The driver fills the function slots of cardData in place. Every pfnCard* delegate
+				// used afterwards stays null until this call succeeds.
+				var status = cardAcquireContext(ref cardData, flags);
+
+				if (status != (uint)CardError.Success)
+				{
+					throw new Exception("Failed CardAcquireContext: " + GetErrorString(status));
+				}
 			}
-			else
+			catch
 			{
-				// With no reader, the context is acquired without a card, and no card or PC/SC
-				// handles are set in cardData.
-				flags = CARD_SECURE_KEY_INJECTION_NO_CARD_MODE;
-			}
-
-			// The driver fills the function slots of cardData in place. Every pfnCard* delegate
-			// used afterwards stays null until this call succeeds.
-			var status = cardAcquireContext(ref cardData, flags);
-
-			if (status != (uint)CardError.Success)
-			{
-				throw new Exception("Failed CardAcquireContext: " + GetErrorString(status));
+				// Whatever this constructor set up before it failed is released here, in
+				// Dispose's order; no card context was acquired, so none is deleted.
+				pinnedAtr?.Dispose();
+				cardReader?.Dispose();
+				context?.Dispose();
+				minidriverDll.Dispose();
+				throw;
 			}
 		}
 
@@ -468,7 +482,7 @@ namespace MiniDriver
 
 		/// <summary>
 		/// The finalizer passes false, which releases nothing. Native resources are freed only
-		/// through Dispose.
+		/// through Dispose, or by the constructor when it fails.
 		/// </summary>
 		~MiniDriverWrapper() {
 			Dispose(false);
@@ -505,14 +519,17 @@ namespace MiniDriver
 		public static byte[] GetATR(string readerName)
 		{
 			// Uses its own short-lived PC/SC context and connection, independent of any wrapper
-			// instance.
-			SCardContext momAny = new SCardContext();
-			momAny.Establish(SCardScope.System);
-			ICardReader cardReader = momAny.ConnectReader(readerName, SCardShareMode.Shared, SCardProtocol.Any);
-			var ATR = cardReader.GetStatus().GetAtr();
-			cardReader.Dispose();
-			momAny.Dispose();
-			return ATR;
+			// instance. The using blocks release both even when connecting or reading the status
+			// throws.
+			using (SCardContext momAny = new SCardContext())
+			{
+				momAny.Establish(SCardScope.System);
+				using (ICardReader cardReader = momAny.ConnectReader(readerName, SCardShareMode.Shared, SCardProtocol.Any))
+				{
+					var ATR = cardReader.GetStatus().GetAtr();
+					return ATR;
+				}
+			}
 		}
 
 		/// <summary>
@@ -630,9 +647,10 @@ namespace MiniDriver
 		/// <exception cref="PCSC.Exceptions.PCSCException"/>
 		public byte[] CardTransmit(byte[] sendData)
 		{
-			// Responses are received into a fixed 255-byte buffer and trimmed to the length
+			// Responses are received into a fixed 258-byte buffer, room for a maximal short
+			// response (256 data bytes and the two status bytes), and trimmed to the length
 			// actually received.
-			byte[] receiveBuffer = new byte[255];
+			byte[] receiveBuffer = new byte[258];
 			var receiveLength = cardReader.Transmit(sendData, receiveBuffer);
 			return receiveBuffer.Take(receiveLength).ToArray();
 		}
@@ -661,6 +679,7 @@ namespace MiniDriver
 
 			byte[] data = new byte[cbNamesLen];
 			Marshal.Copy(mszNames, data, 0, (int)cbNamesLen);
+			Marshal.FreeHGlobal(mszNames);
 
 			// The data is a list of NUL-terminated ASCII names followed by an extra NUL. The range
 			// stops before the last byte so that final terminator yields no empty name. Example:
@@ -702,6 +721,7 @@ namespace MiniDriver
 
 			byte[] data = new byte[cbData];
 			Marshal.Copy(pbData, data, 0, (int)cbData);
+			Marshal.FreeHGlobal(pbData);
 
 			return data;
 		}
@@ -796,6 +816,7 @@ namespace MiniDriver
 
 			byte[] data = new byte[challengeDataLength];
 			Marshal.Copy(challengeData, data, 0, (int)challengeDataLength);
+			Marshal.FreeHGlobal(challengeData);
 
 			return data;
 		}
@@ -1023,6 +1044,7 @@ namespace MiniDriver
 				if (pcbOutput > 0)
 				{
 					Marshal.Copy(pbOutput, output, 0, (int)pcbOutput);
+					Marshal.FreeHGlobal(pbOutput);
 				}
 
 				return new SharedKeyHandle {keyHandle = hKey, output = output };
@@ -1038,22 +1060,24 @@ namespace MiniDriver
 			// The driver is told the buffer holds 64 bytes. Only the first dataLen bytes are
 			// returned.
 			var length = 64;
-			var data = PinValue(new byte[length]);
-			var status = cardData.pfnCardGetKeyProperty(
-				cardData,
-				keyHandle,
-				poperty,
-				data.Ptr,
-				(uint)length,
-				out var dataLen,
-				0);
-
-			if (status != (uint)CardError.Success)
+			using (var data = PinValue(new byte[length]))
 			{
-				throw new Exception("Failed CardGetSharedKeyHandle: " + GetErrorString(status));
-			}
+				var status = cardData.pfnCardGetKeyProperty(
+					cardData,
+					keyHandle,
+					poperty,
+					data.Ptr,
+					(uint)length,
+					out var dataLen,
+					0);
 
-			return data.Value.Take((int)dataLen).ToArray();
+				if (status != (uint)CardError.Success)
+				{
+					throw new Exception("Failed CardGetSharedKeyHandle: " + GetErrorString(status));
+				}
+
+				return data.Value.Take((int)dataLen).ToArray();
+			}
 		}
 
 		/// <summary>
@@ -1254,10 +1278,12 @@ namespace MiniDriver
 			if (containerInfo.cbSigPublicKey != 0)
 			{
 				Marshal.Copy(containerInfo.pbSigPublicKey, returnInfo.sigPublicKey, 0, (int)containerInfo.cbSigPublicKey);
+				Marshal.FreeHGlobal(containerInfo.pbSigPublicKey);
 			}
 			if (containerInfo.cbKeyExPublicKey != 0)
 			{
 				Marshal.Copy(containerInfo.pbKeyExPublicKey, returnInfo.keyExPublicKey, 0, (int)containerInfo.cbKeyExPublicKey);
+				Marshal.FreeHGlobal(containerInfo.pbKeyExPublicKey);
 			}
 
 			return returnInfo;
