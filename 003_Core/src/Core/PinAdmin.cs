@@ -178,17 +178,19 @@ public static class PinAdmin
         var permissions = sc.GetPinPermissions();
         // permissions.CanBeChanged says which PINs (primary, signature) can be changed
         var options = ToPinOptions(permissions.CanBeChanged);
+        var signaturePinChanged = false;
         PinDialogResult OnSubmit(SecurePin pin, SecurePin newPin, bool useSignaturePin)
         {
+            signaturePinChanged = useSignaturePin;
             var r = useSignaturePin ? sc.ChangeSignaturePin(pin, newPin, out var attemptsLeft) : sc.ChangePin(pin, newPin, out attemptsLeft);
             return new PinDialogResult(ToPinStatus(r), attemptsLeft);
         }
         var chgPinD = new PinChangeDialog(options, OnSubmit);
         if (await chgPinD.ShowAsync() != ContentDialogResult.Primary) return false;
 
-        // The new PIN replaces the cached one, so later prompts for the default PIN do not use the
-        // old PIN.
-        _globalPinCache.Set(SmartCardPinId.Default(readerName), chgPinD.NewPin);
+        // A new user PIN replaces the cached one, so later prompts for the default PIN do not use
+        // the old PIN. A new signature PIN is not the user PIN and stays out of the cache.
+        if (!signaturePinChanged) _globalPinCache.Set(SmartCardPinId.Default(readerName), chgPinD.NewPin);
         return true;
     }
 
@@ -200,15 +202,18 @@ public static class PinAdmin
         var permissions = sc.GetPinPermissions();
         // permissions.CanBeUnblocked says which PINs (primary, signature) can be unblocked
         var options = ToPinOptions(permissions.CanBeUnblocked);
+        var signaturePinUnblocked = false;
         PinDialogResult OnSubmit(SecurePin puk, SecurePin newPin, bool useSignaturePin)
         {
+            signaturePinUnblocked = useSignaturePin;
             var r = useSignaturePin ? sc.UnblockSignaturePin(puk, newPin, out var attemptsLeft) : sc.UnblockPin(puk, newPin, out attemptsLeft);
             return new PinDialogResult(ToPinStatus(r), attemptsLeft);
         }
         var chgPinD = new PinUnblockDialog(options, OnSubmit);
         if (await chgPinD.ShowAsync() != ContentDialogResult.Primary) return false;
 
-        _globalPinCache.Set(SmartCardPinId.Default(readerName), chgPinD.NewPin);
+        // Only a new user PIN goes to the cache under the default PIN id.
+        if (!signaturePinUnblocked) _globalPinCache.Set(SmartCardPinId.Default(readerName), chgPinD.NewPin);
         return true;
     }
 
