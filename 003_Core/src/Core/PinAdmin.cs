@@ -376,7 +376,7 @@ public static class PinAdmin
         Log.Trace(script);
         return await Task.Run(() =>
         {
-            var powerShell = SystemPrograms.RunPowerShell(script);
+            using var powerShell = SystemPrograms.RunPowerShell(script);
             // Standard output is read to the end before WaitForExit, so a full output pipe cannot
             // block the child while this thread waits.
             var output = powerShell.StandardOutput.ReadToEnd();
