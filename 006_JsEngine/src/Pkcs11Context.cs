@@ -1419,7 +1419,7 @@ namespace JsEngine
       }
       catch (Pkcs11Exception e)
       {
-        Logger.Log.Error($"C_Encrypt({session}, {data}) failed", e);
+        Logger.Log.Error($"C_Encrypt({session}) failed", e);
         return ExtraJsFunctions.LogExit(new DataResult { Rv = (uint)e.RV }, ExtraJsFunctions.MyName());
       }
     }
@@ -1615,7 +1615,7 @@ namespace JsEngine
       }
       catch (Pkcs11Exception e)
       {
-        Logger.Log.Error($"C_Digest({session}, {data}) failed", e);
+        Logger.Log.Error($"C_Digest({session}) failed", e);
         return ExtraJsFunctions.LogExit(new DataResult { Rv = (uint)e.RV }, ExtraJsFunctions.MyName());
       }
     }
@@ -1711,7 +1711,7 @@ namespace JsEngine
       }
       catch (Pkcs11Exception e)
       {
-        Logger.Log.Error($"C_Sign({session}, {data}) failed", e);
+        Logger.Log.Error($"C_Sign({session}) failed", e);
         return ExtraJsFunctions.LogExit(new DataResult { Rv = (uint)e.RV }, ExtraJsFunctions.MyName());
       }
     }
