@@ -22,8 +22,8 @@ namespace JsEngine
     #region Private variables
 
     /// <summary>
-    /// Holds the slots from the last listing. GetSlot refreshes it on a miss and C_GetSlotList
-    /// overwrites it.
+    /// Holds the slots from the last listing. GetSlot refreshes it on a miss, C_GetSlotList
+    /// overwrites it and C_Finalize empties it, as its slots belong to the released module.
     /// </summary>
     private List<ISlot> slots = new List<ISlot>();
     /// <summary>
@@ -704,6 +704,7 @@ namespace JsEngine
         // module.
         sessions.Values.ToList().ForEach(x => { x.CloseSession(); });
         sessions.Clear();
+        slots.Clear();
 
         pkcs.Dispose();
         pkcs = null;
