@@ -63,15 +63,15 @@ namespace JsEngine
 
         /// <summary>
         /// Each enum member becomes a global holding its value as uint, under every name it has
-        /// (CKM_EC_KEY_PAIR_GEN as well as CKM_ECDSA_KEY_PAIR_GEN); a value that does not fit in
-        /// uint throws on the cast.
+        /// (CKM_EC_KEY_PAIR_GEN as well as CKM_ECDSA_KEY_PAIR_GEN), whatever the enum's underlying
+        /// type; a value that does not fit in uint throws on the conversion.
         /// </summary>
         public static Jint.Engine SetEnumAsFields(this Jint.Engine engine, Type e)
         {
             foreach (var name in Enum.GetNames(e))
             {
                 // Members of different enums that share a name overwrite each other's global.
-                engine.SetValue(name, (uint)Enum.Parse(e, name));
+                engine.SetValue(name, Convert.ToUInt32(Enum.Parse(e, name)));
             }
 
             return engine;
