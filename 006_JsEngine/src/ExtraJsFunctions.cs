@@ -192,9 +192,9 @@ namespace JsEngine
 
             string t = Commands.GetCombobox(title, cool.Select(x => x.text).ToArray(), caption);
 
-            // Value is the chosen text, not the entry's value, and an empty selection counts as
-            // not accepted.
-            return LogExit(new ListboxResult { Accepted = !string.IsNullOrEmpty(t), Value = t });
+            // Value is the value of the entry whose text was chosen (the first, when texts repeat),
+            // and an empty selection counts as not accepted.
+            return LogExit(new ListboxResult { Accepted = !string.IsNullOrEmpty(t), Value = cool.FirstOrDefault(x => x.text == t).value });
         }
 
         private static string[] PasswordEntry(string title, string[] descriptions)
