@@ -34,7 +34,8 @@ namespace JsEngine
     /// <summary>
     /// Holds per-session state between an Init call and its Final: the mechanism and the key
     /// handle. The module itself is only called by the single-step operation. A session has at most
-    /// one pending encryption, and only the matching Final call removes the entry.
+    /// one pending encryption; the matching Final call removes the entry, as does C_OpenSession
+    /// when the module hands out the handle again.
     /// </summary>
     private readonly Dictionary<ulong, (IMechanism, ulong)> encrypts = new Dictionary<ulong, (IMechanism, ulong)>();
     private readonly Dictionary<ulong, (IMechanism, ulong)> decrypts = new Dictionary<ulong, (IMechanism, ulong)>();
@@ -1087,6 +1088,12 @@ namespace JsEngine
           sessions[id].CloseSession();
         }
         sessions[id] = session;
+        // A new session starts with no pending operation, also when a closed session had its handle.
+        encrypts.Remove(id);
+        decrypts.Remove(id);
+        digests.Remove(id);
+        signs.Remove(id);
+        verifications.Remove(id);
 
         return ExtraJsFunctions.LogExit(new SessionResult { Rv = 0x0, Session = id }, ExtraJsFunctions.MyName());
       }
