@@ -40,7 +40,14 @@ namespace JsEngine
 			// dictionary, and changing it while enumerating Keys would throw.
 			foreach (uint cardHandle in this.miniDriverSessions.Keys.ToArray())
 			{
-				this.RemoveMiniDriverSession(cardHandle);
+				try
+				{
+					this.RemoveMiniDriverSession(cardHandle);
+				}
+				catch (Exception e)
+				{
+					Log.Warn($"Removing the context of {cardHandle} failed", e);
+				}
 			}
 		}
 
@@ -57,14 +64,20 @@ namespace JsEngine
 			MiniDriverSession miniDriverSession = this.miniDriverSessions[cardHandle];
 
 			// The copy is needed because CardDestroyKey removes from this set. Keys are destroyed
-			// before the driver is disposed, since destroying them goes through that driver.
-			foreach (long keyHandle in miniDriverSession.keyHandles.ToArray())
+			// before the driver is disposed, since destroying them goes through that driver. The
+			// driver is disposed and the session dropped even when destroying a key throws.
+			try
 			{
-				this.CardDestroyKey(miniDriverSession, keyHandle);
+				foreach (long keyHandle in miniDriverSession.keyHandles.ToArray())
+				{
+					this.CardDestroyKey(miniDriverSession, keyHandle);
+				}
 			}
-
-			miniDriverSession.miniDriver.Dispose();
-			this.miniDriverSessions.Remove(cardHandle);
+			finally
+			{
+				miniDriverSession.miniDriver.Dispose();
+				this.miniDriverSessions.Remove(cardHandle);
+			}
 		}
 		/// <summary>
 		/// The session is a struct copy, but keyHandles is a shared HashSet reference, so the
