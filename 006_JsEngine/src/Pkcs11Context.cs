@@ -93,15 +93,16 @@ namespace JsEngine
       IObjectAttributeFactory oaf = new ObjectAttributeFactory();
       foreach (dynamic t in T)
       {
-        if (t.value is List<IObjectAttribute>)
+        // A script array of such objects, e.g. a wrap template, becomes a nested attribute list.
+        if (t.value is object[] && ((object[])t.value).All(v => v is System.Dynamic.ExpandoObject))
         {
           var List = new List<IObjectAttribute>();
           foreach (var v in t.value)
           {
-            List.Add(AttributesFromTemplate(v));
+            List.AddRange(AttributesFromTemplate(JsValue.FromObject(ExtraJsFunctions.Current, new[] { v })));
           }
 
-          La.Add(oaf.Create(t.type, List));
+          La.Add(oaf.Create((ulong)t.type, List));
         }
         else
         {
