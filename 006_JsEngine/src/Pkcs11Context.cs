@@ -22,8 +22,8 @@ namespace JsEngine
     #region Private variables
 
     /// <summary>
-    /// Holds the slots from the last listing. GetSlot refreshes it on a miss and C_GetSlotList
-    /// overwrites it.
+    /// Holds the slots from the last listing. GetSlot refreshes it on a miss, C_GetSlotList
+    /// overwrites it and C_Finalize empties it, as its slots belong to the released module.
     /// </summary>
     private List<ISlot> slots = new List<ISlot>();
     /// <summary>
@@ -34,7 +34,8 @@ namespace JsEngine
     /// <summary>
     /// Holds per-session state between an Init call and its Final: the mechanism and the key
     /// handle. The module itself is only called by the single-step operation. A session has at most
-    /// one pending encryption, and only the matching Final call removes the entry.
+    /// one pending encryption; the matching Final call removes the entry, as does C_OpenSession
+    /// when the module hands out the handle again.
     /// </summary>
     private readonly Dictionary<ulong, (IMechanism, ulong)> encrypts = new Dictionary<ulong, (IMechanism, ulong)>();
     private readonly Dictionary<ulong, (IMechanism, ulong)> decrypts = new Dictionary<ulong, (IMechanism, ulong)>();
@@ -92,15 +93,16 @@ namespace JsEngine
       IObjectAttributeFactory oaf = new ObjectAttributeFactory();
       foreach (dynamic t in T)
       {
-        if (t.value is List<IObjectAttribute>)
+        // A script array of such objects, e.g. a wrap template, becomes a nested attribute list.
+        if (t.value is object[] && ((object[])t.value).All(v => v is System.Dynamic.ExpandoObject))
         {
           var List = new List<IObjectAttribute>();
           foreach (var v in t.value)
           {
-            List.Add(AttributesFromTemplate(v));
+            List.AddRange(AttributesFromTemplate(JsValue.FromObject(ExtraJsFunctions.Current, new[] { v })));
           }
 
-          La.Add(oaf.Create(t.type, List));
+          La.Add(oaf.Create((ulong)t.type, List));
         }
         else
         {
@@ -704,6 +706,7 @@ namespace JsEngine
         // module.
         sessions.Values.ToList().ForEach(x => { x.CloseSession(); });
         sessions.Clear();
+        slots.Clear();
 
         pkcs.Dispose();
         pkcs = null;
@@ -1086,6 +1089,12 @@ namespace JsEngine
           sessions[id].CloseSession();
         }
         sessions[id] = session;
+        // A new session starts with no pending operation, also when a closed session had its handle.
+        encrypts.Remove(id);
+        decrypts.Remove(id);
+        digests.Remove(id);
+        signs.Remove(id);
+        verifications.Remove(id);
 
         return ExtraJsFunctions.LogExit(new SessionResult { Rv = 0x0, Session = id }, ExtraJsFunctions.MyName());
       }
@@ -1419,7 +1428,7 @@ namespace JsEngine
       }
       catch (Pkcs11Exception e)
       {
-        Logger.Log.Error($"C_Encrypt({session}, {data}) failed", e);
+        Logger.Log.Error($"C_Encrypt({session}) failed", e);
         return ExtraJsFunctions.LogExit(new DataResult { Rv = (uint)e.RV }, ExtraJsFunctions.MyName());
       }
     }
@@ -1615,7 +1624,7 @@ namespace JsEngine
       }
       catch (Pkcs11Exception e)
       {
-        Logger.Log.Error($"C_Digest({session}, {data}) failed", e);
+        Logger.Log.Error($"C_Digest({session}) failed", e);
         return ExtraJsFunctions.LogExit(new DataResult { Rv = (uint)e.RV }, ExtraJsFunctions.MyName());
       }
     }
@@ -1711,7 +1720,7 @@ namespace JsEngine
       }
       catch (Pkcs11Exception e)
       {
-        Logger.Log.Error($"C_Sign({session}, {data}) failed", e);
+        Logger.Log.Error($"C_Sign({session}) failed", e);
         return ExtraJsFunctions.LogExit(new DataResult { Rv = (uint)e.RV }, ExtraJsFunctions.MyName());
       }
     }
