@@ -57,7 +57,7 @@ namespace Otp
             aes.Key = KeyFromPin(pin, salt);
             using var enc = aes.CreateEncryptor();
             var ciphertext = enc.TransformFinalBlock((byte[])cleartext, 0, cleartext.Length);
-            var key = KeyFromPin(pin, salt);
+            var key = aes.Key;
             using var mac = new HMACSHA256(key);
             var hmac = mac.ComputeHash(ciphertext);
             return new ProtectedSecret(ciphertext, hmac, salt);
@@ -78,10 +78,9 @@ namespace Otp
         /// </summary>
         private static byte[] KeyFromPin(string pin, byte[]? salt)
         {
-            using var derive = salt == null
-                ? new Rfc2898DeriveBytes(pin, Salt(16, 90210), 1000, HashAlgorithmName.SHA1)
-                : new Rfc2898DeriveBytes(pin, salt, 600000, HashAlgorithmName.SHA256);
-            return derive.GetBytes(32);
+            return salt == null
+                ? Rfc2898DeriveBytes.Pbkdf2(pin, Salt(16, 90210), 1000, HashAlgorithmName.SHA1, 32)
+                : Rfc2898DeriveBytes.Pbkdf2(pin, salt, 600000, HashAlgorithmName.SHA256, 32);
         }
 
         private static byte[] Salt(int bytes, int seed)
